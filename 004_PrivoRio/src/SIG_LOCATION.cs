@@ -1,0 +1,10 @@
+namespace PrivoRio
+{
+    public enum SIG_LOCATION
+    {
+        TopLeft,
+        TopRight,
+        BottomLeft,
+        BottomRight
+    }
+}
