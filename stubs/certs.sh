@@ -69,6 +69,8 @@ issue() { # name, CN, extensions, extra ca args...
 # Mono pairs a stored key with its certificate by the certificate hash, which it computes only
 # for SHA-1 signed certificates: the CA signs the signer with SHA-1.
 issue signer "Security Test Signer" signer -md sha1
+# A second signer that tests put into the store for a while, to make a choice of two.
+issue signer2 "Security Second Signer" signer -md sha1
 issue revoked "Security Revoked Signer" signer
 issue expired "Security Expired Signer" signer -startdate 20200101000000Z -enddate 20210101000000Z
 issue ocsp "Security Test OCSP" ocsp
@@ -91,3 +93,15 @@ done
 q certmgr -importKey -c -p "$PASS" My signer.pfx
 q certmgr -add -c My signer.cer
 echo "signer serial: $(openssl x509 -in signer.pem -noout -serial | cut -d= -f2)"
+
+# The USB token: a SoftHSM2 token (a real PKCS#11 module) holding the signer's key and
+# certificate. SOFTHSM2_CONF must point at stubs/out/softhsm2.conf for a program to see it.
+mkdir -p tokens
+printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$PWD" > softhsm2.conf
+export SOFTHSM2_CONF=$PWD/softhsm2.conf
+MODULE=$(ls /usr/lib/softhsm/libsofthsm2.so /usr/lib/*/softhsm/libsofthsm2.so 2>/dev/null | head -1)
+q softhsm2-util --init-token --free --label "Security Token" --so-pin 87654321 --pin 1234
+q pkcs11-tool --module "$MODULE" --token-label "Security Token" --login --pin 1234 --write-object signer.cer --type cert --id 01 --label signer
+openssl pkcs8 -topk8 -nocrypt -in signer.key -out signer.p8
+q softhsm2-util --import signer.p8 --token "Security Token" --label signer --id 01 --pin 1234
+echo "token module: $MODULE"
