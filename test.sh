@@ -10,4 +10,5 @@ openssl ocsp -port 8899 -index stubs/out/ca/index.txt -CA stubs/out/ca.pem \
 responder=$!
 trap 'kill $responder 2>/dev/null || true' EXIT
 dotnet build Security.sln
-xvfb-run -a dotnet test Security.sln --no-build
+# One test assembly at a time: they share the one certificate store.
+xvfb-run -a dotnet test Security.sln --no-build -m:1

@@ -15,3 +15,4 @@ using System.Runtime.InteropServices;
 
 // The following GUID is for the ID of the typelib if this project is exposed to COM
 [assembly: Guid("ceb4b385-a537-45f8-a1db-1e04ebae18a3")]
+[assembly: TypeLibVersion(1, 0)]

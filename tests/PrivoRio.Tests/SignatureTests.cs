@@ -71,18 +71,6 @@ namespace PrivoRio.Tests
             Assert.Equal((int)ReturnCode.InvalidData, new Cms(new byte[7]).SignHash(out _, TestCerts.Signer()));
         }
 
-        private static byte[] MakePdf(int pages)
-        {
-            var doc = new PdfDocument();
-            for (int i = 0; i < pages; i++)
-            {
-                doc.AddPage();
-            }
-            var ms = new MemoryStream();
-            doc.Save(ms);
-            return ms.ToArray();
-        }
-
         private static void CheckPdfSignature(byte[] pdf)
         {
             var text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
@@ -105,7 +93,7 @@ namespace PrivoRio.Tests
         public void SignedPdfCmsVerifiesOverByteRangeAndDocumentOpens()
         {
             var options = new PdfSigner { Page = 1, X = 300, Y = 700, Width = 200, Height = 60, Description = "Signed for test" };
-            Assert.Equal(0, new Pdf(MakePdf(1)).Sign(out var signed, TestCerts.Signer(), options));
+            Assert.Equal(0, new Pdf(TestFiles.Pdf(1)).Sign(out var signed, TestCerts.Signer(), options));
             CheckPdfSignature(signed);
             var reopened = PdfReader.Open(new MemoryStream(signed), PdfDocumentOpenMode.Import);
             Assert.Equal(1, reopened.PageCount);
@@ -115,7 +103,7 @@ namespace PrivoRio.Tests
         public void SignMultiplePagesDrawsBoxOnEveryPage()
         {
             var options = new PdfSigner { Page = 2, X = 300, Y = 700, Width = 200, Height = 60, Description = "Signed for test" };
-            Assert.Equal(0, new Pdf(MakePdf(3)).SignMultiplePages(out var signed, TestCerts.Signer(), options));
+            Assert.Equal(0, new Pdf(TestFiles.Pdf(3)).SignMultiplePages(out var signed, TestCerts.Signer(), options));
             CheckPdfSignature(signed);
             var doc = PdfReader.Open(new MemoryStream(signed), PdfDocumentOpenMode.Import);
             Assert.Equal(3, doc.PageCount);
@@ -127,22 +115,6 @@ namespace PrivoRio.Tests
                 var widget = page.Annotations.Count > 0;
                 Assert.True(i == 1 ? widget : drawn, "page " + (i + 1));
             }
-        }
-
-        private static byte[] Zip(params (string name, string text)[] entries)
-        {
-            var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            {
-                foreach (var (name, text) in entries)
-                {
-                    using (var s = new StreamWriter(zip.CreateEntry(name).Open()))
-                    {
-                        s.Write(text);
-                    }
-                }
-            }
-            return ms.ToArray();
         }
 
         private static Dictionary<string, byte[]> Unzip(byte[] bytes)
@@ -163,10 +135,7 @@ namespace PrivoRio.Tests
         [Fact]
         public void SignedDocxCarriesPackageSignatureWithMatchingDigests()
         {
-            var docx = Zip(
-                ("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
-                ("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
-                ("word/document.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Hello</w:t></w:r></w:p></w:body></w:document>"));
+            var docx = TestFiles.Docx();
             Assert.Equal(0, new Office(docx).Sign(out var signed, TestCerts.Signer()));
 
             var parts = Unzip(signed);
@@ -189,7 +158,7 @@ namespace PrivoRio.Tests
         [Fact]
         public void SignedOdtCarriesDocumentSignatureWithMatchingDigests()
         {
-            var odt = Zip(
+            var odt = TestFiles.Zip(
                 ("mimetype", "application/vnd.oasis.opendocument.text"),
                 ("content.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text><text:p>Hello</text:p></office:text></office:body></office:document-content>"),
                 ("META-INF/manifest.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><manifest:manifest xmlns:manifest=\"urn:oasis:names:tc:opendocument:xmlns:manifest:1.0\"><manifest:file-entry manifest:full-path=\"/\" manifest:media-type=\"application/vnd.oasis.opendocument.text\"/><manifest:file-entry manifest:full-path=\"content.xml\" manifest:media-type=\"text/xml\"/></manifest:manifest>"));
@@ -228,7 +197,7 @@ namespace PrivoRio.Tests
             var xml = Encoding.UTF8.GetBytes("<a/>");
 
             Assert.Equal((int)ReturnCode.CertificateNotFound, new Xml(xml).Sign(out _, null, null));
-            Assert.Equal((int)ReturnCode.CertificateNotFound, new Pdf(MakePdf(1)).Sign(out _, null, null));
+            Assert.Equal((int)ReturnCode.CertificateNotFound, new Pdf(TestFiles.Pdf(1)).Sign(out _, null, null));
             Assert.Equal((int)ReturnCode.NoPrivateKey, new Cms(xml).Sign(out _, noKey));
             Assert.Equal((int)ReturnCode.CertificateExpired, new Office(xml).Sign(out _, expired));
 

@@ -12,7 +12,6 @@ namespace InternetExplorerModule
     [GuidAttribute(EventSupport.strEventInterfaceGUID)]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComVisible(true)]
-    [TypeLibVersion(1, 0)]
     public interface IModuleEvents
     {
         // This interface is the interface which will be exposed to client scripting.
@@ -25,8 +24,7 @@ namespace InternetExplorerModule
     [GuidAttribute(EventSupport.strEventInterfaceForEventSourceGUID)]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComVisible(true)]
-    [TypeLibVersion(1, 0)]
-    public interface IModuleEvents_Event
+    public partial interface IModuleEvents_Event
     {
         // This interface is the interface which will be exposed to client scripting.
         #region IModuleEvents_Event Members

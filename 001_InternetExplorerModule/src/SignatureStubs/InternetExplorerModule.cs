@@ -27,7 +27,7 @@ namespace SignatureStubs
 
 namespace InternetExplorerModule
 {
-    public interface IModuleEvents_Event
+    public partial interface IModuleEvents_Event
     {
         event PluginDelegate PluginEvent;
     }
@@ -36,13 +36,6 @@ namespace InternetExplorerModule
     /// Receives a single string payload per event raised through PluginEvent.
     /// </summary>
     public delegate void PluginDelegate(String text);
-
-    public enum EventCondition
-    {
-        FireToNoSubscriber,
-        FireToCurrentSubscriber,
-        FireToAllSubscribers
-    }
 
     /// <summary>
     /// Members without an explicit value count up from 0 in declaration order, so inserting or

@@ -47,11 +47,11 @@ namespace PrivoRio.Signatures
         }
 
         /// <summary>
-        /// One of the certificates whose serials are given; several open the list.
+        /// One of the certificates whose serials are given (null: any); several open the list.
         /// </summary>
         public X509Certificate2 GetCertificate(List<string> serials, out int err, string language)
         {
-            var fitting = SigningCertificates(false, false).Where(c => serials.Any(s => SameSerial(c, s))).ToList();
+            var fitting = SigningCertificates(false, false).Where(c => serials == null || serials.Any(s => SameSerial(c, s))).ToList();
             return Choose(fitting, language, out err);
         }
 

@@ -746,7 +746,7 @@ namespace WebSocketsCmd.Server
                 PrivoRio.Common.Utils.LOG("ChooseFile >> ", e.Message);
             }
 
-            return " {" + result + " }"; ;
+            return result.Length > 0 ? result : " {" + result + " }";
         }
 
         #region "License key"

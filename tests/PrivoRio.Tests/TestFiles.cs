@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using PdfSharp.Pdf;
+
+namespace PrivoRio.Tests
+{
+    /// <summary>
+    /// Small documents of each kind for the signing tests.
+    /// </summary>
+    internal static class TestFiles
+    {
+        public static byte[] Pdf(int pages)
+        {
+            var doc = new PdfDocument();
+            for (int i = 0; i < pages; i++)
+            {
+                doc.AddPage();
+            }
+            var ms = new MemoryStream();
+            doc.Save(ms);
+            return ms.ToArray();
+        }
+
+        public static byte[] Zip(params (string name, string text)[] entries)
+        {
+            var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, text) in entries)
+                {
+                    using (var s = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
+                        s.Write(text);
+                    }
+                }
+            }
+            return ms.ToArray();
+        }
+
+        public static byte[] Docx()
+        {
+            return Zip(
+                ("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+                ("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
+                ("word/document.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Hello</w:t></w:r></w:p></w:body></w:document>"));
+        }
+
+        public static string B64(byte[] data) => Convert.ToBase64String(data);
+    }
+}
