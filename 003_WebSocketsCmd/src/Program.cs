@@ -226,7 +226,11 @@ namespace WebSocketsCmd
                     using (WebServer server = new WebServer(new ServiceFactory(AppDomain.CurrentDomain.BaseDirectory, _logger), _logger))
                     {
                         X509Certificate2 cert = null;
-                        if (System.Configuration.ConfigurationManager.AppSettings["CHANNEL_TYPE"] != null && System.Configuration.ConfigurationManager.AppSettings["CHANNEL_TYPE"].Equals("1"))
+                        if (System.Configuration.ConfigurationManager.AppSettings["CERT_FILE"] != null)
+                        {
+                            cert = new X509Certificate2(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, System.Configuration.ConfigurationManager.AppSettings["CERT_FILE"]), System.Configuration.ConfigurationManager.AppSettings["CERT_PASSWORD"]);
+                        }
+                        else if (System.Configuration.ConfigurationManager.AppSettings["CHANNEL_TYPE"] != null && System.Configuration.ConfigurationManager.AppSettings["CHANNEL_TYPE"].Equals("1"))
                         {
                             cert = GetCertificate_SHA1();
                         }

@@ -16,18 +16,19 @@ using WebSockets.Server;
 using static System.Threading.Thread;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
-using PrivoRio.SignVerify;
 using System.Configuration;
 using System.Runtime.CompilerServices;
 using System.Linq;
-using WebSocketsCmd.License;
-using PrivoRio.v2._0;
-using WebSocketsCmd.AppConfig;
 
 namespace WebSocketsCmd.Server
 {
     public class DocumentSigner
     {
+        public const string STRING_EMPTY = "";
+        public const string STRING_PING = "ping";
+        public const string STRING_ARG_SPLITTER = "#";
+        public const string STRING_KEY_DA_DUOC_KICHHOAT = "Key đã được kích hoạt";
+
         private readonly string defaultHex;
         private readonly string certHex;
         private readonly string defaultSerialApp;

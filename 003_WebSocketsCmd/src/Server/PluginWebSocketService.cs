@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrivoRio.Common;
-using PrivoRio.Common.Entity;
 using PrivoRio.Signatures;
 using WebSockets.Common;
 using WebSockets.Server;
