@@ -89,15 +89,6 @@ namespace InternetExplorerModule.Tests
     {
         private static readonly DocumentSigner signer = new DocumentSigner();
 
-        private static JArray Args(params string[] values) => new JArray(values.Cast<object>().ToArray());
-
-        private static void Signed(string json)
-        {
-            var answer = JObject.Parse(json);
-            Assert.Equal(0, (int)answer["code"]);
-            Assert.False(string.IsNullOrEmpty((string)answer["data"]));
-        }
-
         [Fact]
         public void EachSigningRequestAnswersWithItsJson()
         {
@@ -107,27 +98,27 @@ namespace InternetExplorerModule.Tests
             var hash = TestFiles.B64(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("x")));
             var box = "{\"CertificateSerial\":\"" + serial + "\",\"Page\":1,\"X\":300,\"Y\":700,\"Width\":200,\"Height\":60}";
 
-            Assert.Equal(serial, (string)JObject.Parse(signer.GetCertInfo(Args("false")))["serial"]);
-            Signed(signer.SignXML(Args(xml)));
-            Signed(signer.SignPDF(Args(pdf, box)));
-            Signed(signer.SignOffice(Args(TestFiles.B64(TestFiles.Docx()))));
-            Signed(signer.SignCMS(Args(xml)));
-            Signed(signer.SignHash(Args(hash)));
-            Signed(signer.SignPDFMutilplePages(Args(pdf, box)));
+            Assert.Equal(serial, (string)JObject.Parse(signer.GetCertInfo(TestFiles.Args("false")))["serial"]);
+            TestFiles.Signed(signer.SignXML(TestFiles.Args(xml)));
+            TestFiles.Signed(signer.SignPDF(TestFiles.Args(pdf, box)));
+            TestFiles.Signed(signer.SignOffice(TestFiles.Args(TestFiles.B64(TestFiles.Docx()))));
+            TestFiles.Signed(signer.SignCMS(TestFiles.Args(xml)));
+            TestFiles.Signed(signer.SignHash(TestFiles.Args(hash)));
+            TestFiles.Signed(signer.SignPDFMutilplePages(TestFiles.Args(pdf, box)));
 
-            var list = JsonConvert.DeserializeObject<string[]>(signer.SinArrData(Args(JsonConvert.SerializeObject(new[] { xml, xml }), "XML", serial)));
+            var list = JsonConvert.DeserializeObject<string[]>(signer.SinArrData(TestFiles.Args(JsonConvert.SerializeObject(new[] { xml, xml }), "XML", serial)));
             Assert.Equal(2, list.Length);
-            Signed(list[1]);
+            TestFiles.Signed(list[1]);
 
             var items = JsonConvert.SerializeObject(new[]
             {
                 JsonConvert.SerializeObject(new { type = "PKCS1", data = hash }),
                 JsonConvert.SerializeObject(new { type = "PDF", data = pdf, sigOptions = box })
             });
-            list = JsonConvert.DeserializeObject<string[]>(signer.SinArrDataAdvanced(Args(items, serial)));
+            list = JsonConvert.DeserializeObject<string[]>(signer.SinArrDataAdvanced(TestFiles.Args(items, serial)));
             Assert.Equal(2, list.Length);
             Assert.Equal(serial, (string)JObject.Parse(list[0])["serial"]);
-            Signed(list[1]);
+            TestFiles.Signed(list[1]);
         }
 
         [Fact]
@@ -137,22 +128,22 @@ namespace InternetExplorerModule.Tests
             var ca = Convert.ToBase64String(TestCerts.Load("ca.cer").RawData);
             var cert = Convert.ToBase64String(TestCerts.Signer().RawData);
 
-            Assert.Equal(1, signer.SetIssuerCert(Args(ca)));
-            Assert.Equal(0, signer.ValidateCertificate(Args(serial, "", "")));
-            Assert.Equal(0, signer.ValidateCertificateBase64(Args(cert, ca, "")));
-            Assert.Equal(0, signer.CheckValidTime(Args(serial, "")));
-            Assert.Equal(0, signer.CheckValidTimeBase64(Args(cert, "")));
-            Assert.Equal(0, signer.CheckOCSP(Args(serial, ca, "")));
-            Assert.Equal(0, signer.CheckOCSPBase64(Args(cert, ca, "")));
-            Assert.Equal(0, signer.CheckCRL(Args(serial, ca, "", "")));
-            Assert.Equal(0, signer.CheckCRLBase64(Args(cert, ca, "", "")));
-            Assert.Equal(1, (int)JObject.Parse(signer.ClearPinCache(Args("0")))["code"]);
+            Assert.Equal(1, signer.SetIssuerCert(TestFiles.Args(ca)));
+            Assert.Equal(0, signer.ValidateCertificate(TestFiles.Args(serial, "", "")));
+            Assert.Equal(0, signer.ValidateCertificateBase64(TestFiles.Args(cert, ca, "")));
+            Assert.Equal(0, signer.CheckValidTime(TestFiles.Args(serial, "")));
+            Assert.Equal(0, signer.CheckValidTimeBase64(TestFiles.Args(cert, "")));
+            Assert.Equal(0, signer.CheckOCSP(TestFiles.Args(serial, ca, "")));
+            Assert.Equal(0, signer.CheckOCSPBase64(TestFiles.Args(cert, ca, "")));
+            Assert.Equal(0, signer.CheckCRL(TestFiles.Args(serial, ca, "", "")));
+            Assert.Equal(0, signer.CheckCRLBase64(TestFiles.Args(cert, ca, "", "")));
+            Assert.Equal(1, (int)JObject.Parse(signer.ClearPinCache(TestFiles.Args("0")))["code"]);
             Assert.Contains(serial, signer.GetAllCertificates());
             Assert.Contains(serial, Encoding.UTF8.GetString(Convert.FromBase64String(signer.GetAllCertificatesBase64())));
             Assert.NotNull(JObject.Parse(PrivoRio.Common.Utils.GetComputerInfo())["computerName"]);
             Assert.Equal(1, new PrivoRio.Token.Pkcs11CryptoToken("/usr/lib/softhsm/libsofthsm2.so").CheckToken());
 
-            var viewer = new Thread(() => Assert.Equal(1, signer.ShowCertificateViewer(Args(cert))));
+            var viewer = new Thread(() => Assert.Equal(1, signer.ShowCertificateViewer(TestFiles.Args(cert))));
             viewer.Start();
             Form shown = null;
             for (int i = 0; i < 100 && shown == null; i++)

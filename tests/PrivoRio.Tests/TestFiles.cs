@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
+using Xunit;
 
 namespace PrivoRio.Tests
 {
@@ -47,5 +50,20 @@ namespace PrivoRio.Tests
         }
 
         public static string B64(byte[] data) => Convert.ToBase64String(data);
+
+        /// <summary>
+        /// The argument list of a request, as the DocumentSigners take it.
+        /// </summary>
+        public static JArray Args(params string[] values) => new JArray(values.Cast<object>().ToArray());
+
+        /// <summary>
+        /// Checks that a DocumentSigner answer is a success with signed data.
+        /// </summary>
+        public static void Signed(string json)
+        {
+            var answer = JObject.Parse(json);
+            Assert.Equal(0, (int)answer["code"]);
+            Assert.False(string.IsNullOrEmpty((string)answer["data"]));
+        }
     }
 }
