@@ -307,11 +307,12 @@ namespace PrivoRio.Signatures
                     data = client.DownloadData(url);
                 }
                 var crl = new X509CrlParser().ReadCrl(data);
+                if (crl == null) return CertificateStatus.CrlError;
                 crl.Verify(Bc(issuer).GetPublicKey());
                 var entry = crl.GetRevokedCertificate(bcCert.SerialNumber);
                 return entry != null && entry.RevocationDate <= time.ToUniversalTime() ? CertificateStatus.Revoked : CertificateStatus.Valid;
             }
-            catch (Exception ex) when (ex is WebException || ex is IOException || ex is Org.BouncyCastle.Security.GeneralSecurityException || ex is Org.BouncyCastle.Crypto.CryptoException || ex is NullReferenceException)
+            catch (Exception ex) when (ex is WebException || ex is IOException || ex is Org.BouncyCastle.Security.GeneralSecurityException || ex is Org.BouncyCastle.Crypto.CryptoException)
             {
                 Utils.LOG("CertificateHandle.CheckCRL", ex.Message);
                 return CertificateStatus.CrlError;
