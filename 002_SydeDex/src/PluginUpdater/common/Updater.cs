@@ -110,8 +110,7 @@ namespace PluginUpdater.common
                 throw new Exception(e.Message, e);
             }
 
-            X509Certificate2 certificate = new X509Certificate2();
-            certificate.Import(certificateAsBytes, pass, X509KeyStorageFlags.Exportable);
+            X509Certificate2 certificate = new X509Certificate2(certificateAsBytes, pass, X509KeyStorageFlags.Exportable);
 
             _errorMsg = "";
             _LOG.Info("Beginning check for License Key");

@@ -442,9 +442,8 @@ namespace SydeDex.common
                 throw new Exception(e.Message, e);
             }
 
-            var cert2 = new X509Certificate2();
             // An import failure here is not caught and propagates to the caller.
-            cert2.Import(licenseData, licensePass, X509KeyStorageFlags.Exportable);
+            var cert2 = new X509Certificate2(licenseData, licensePass, X509KeyStorageFlags.Exportable);
 
             _LOG.Info(PluginUpdater.common.UpdaterConstant.ENPOINT_URL + PluginUpdater.common.UpdaterConstant.UPDATE_INSTALLER_INFO);
             var client = new RestSharp.RestClient(PluginUpdater.common.UpdaterConstant.ENPOINT_URL + PluginUpdater.common.UpdaterConstant.UPDATE_INSTALLER_INFO);

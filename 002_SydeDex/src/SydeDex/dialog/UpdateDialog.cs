@@ -66,8 +66,7 @@ namespace SydeDex.dialog
                 _LOG.Info("Error: loading certificate: " + e.Message);
                 throw new Exception(e.Message, e);
             }
-            X509Certificate2 certificate = new X509Certificate2();
-            certificate.Import(cert, password, X509KeyStorageFlags.Exportable);
+            X509Certificate2 certificate = new X509Certificate2(cert, password, X509KeyStorageFlags.Exportable);
 
             _instance._client = new Updater.CertificateWebClient(certificate);
 
