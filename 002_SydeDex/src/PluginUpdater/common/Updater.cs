@@ -191,7 +191,7 @@ namespace PluginUpdater.common
                         {
                             updateResponse.response.Sort((x, y) => new Version(y.version).CompareTo(new Version(x.version)));
 
-                            string CONFIG_FILE = Path.Combine(SydeDex.common.PluginConfig.CONFIG_FOLDER, "license.json");
+                            string CONFIG_FILE = Path.Combine(SydeDex.common.PluginConfig.CONFIG_FOLDER, SydeDex.common.PluginConfig.LICENSE_FILE_NAME);
                              
                             List<LicenseKeyInfo> licenseInfo = null;
                             try
@@ -291,7 +291,8 @@ namespace PluginUpdater.common
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClientDownloadProgressChanged);
                 client.DownloadFileCompleted += new AsyncCompletedEventHandler(WebClientDownloadCompleted);
 
-                string tempdir = Path.GetTempPath() + KeyCTX.CONFIG_FOLDER_DPC + @"\UpdateFiles\";
+                string tempdir = UpdateDialog.SETUP_FOLDER;
+                Directory.CreateDirectory(tempdir);
 
                 client.DownloadFileAsync(myUri, tempdir + UpdateDialog.SETUP_NAME);
             }

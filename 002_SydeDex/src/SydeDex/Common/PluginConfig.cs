@@ -20,14 +20,14 @@ namespace SydeDex.common
         private static readonly log4net.ILog _LOG =
             log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().ReflectedType);
 
-        public const string LICENSE_FILE_NAME = "config_file_license.dat";
+        public const string LICENSE_FILE_NAME = "datareport.info";
         public const string DEFAULT_DOMAIN = "sign.ca-vendor.example";
 
         /// <summary>
         /// Per-user application data folder that holds the client record, the licence file and the
         /// registration marker.
         /// </summary>
-        public static string CONFIG_FOLDER = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\FPT_CA_Plugin";
+        public static string CONFIG_FOLDER = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\FENTEREL\";
 
         /// <summary>
         /// Returns null if anything throws, so callers must check before use. InstallDate is

@@ -159,11 +159,11 @@ namespace SydeDex.dialog
         /// </summary>
         private void updateBtn_Click(object sender, EventArgs e)
         {
-            UpdaterConstant.UpdateConfig("proxy", useProxy.Checked);
-            UpdaterConstant.UpdateConfig("proxy_host", proxyHost.Text);
-            UpdaterConstant.UpdateConfig("proxy_port", proxyPort.Text);
-            UpdaterConstant.UpdateConfig("proxy_user", proxyUser.Text);
-            UpdaterConstant.UpdateConfig("proxy_pass", proxypass.Text);
+            UpdaterConstant.UpdateConfig("PROXY", useProxy.Checked);
+            UpdaterConstant.UpdateConfig("PROXY_HOST", proxyHost.Text);
+            UpdaterConstant.UpdateConfig("PROXY_PORT", proxyPort.Text);
+            UpdaterConstant.UpdateConfig("PROXY_USER", proxyUser.Text);
+            UpdaterConstant.UpdateConfig("PROXY_PASS", proxypass.Text);
             UpdaterConstant.LoadConfig();
 
             MessageDialog.ShowInstance("Lưu cấu hình thành công!", MessageDialog.INFO_MESSAGE);

@@ -13,6 +13,7 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
+using SydeDex.common;
 
 namespace SydeDex.dialog
 {
@@ -21,6 +22,7 @@ namespace SydeDex.dialog
         private static readonly ILog _LOG = LogManager.GetLogger(MethodBase.GetCurrentMethod().ReflectedType);
         private static UpdateDialog _instance = null;
         public static readonly string SETUP_NAME = "VnEdoc Signing Plugin.exe";
+        public static readonly string SETUP_FOLDER = Path.GetTempPath() + KeyCTX.CONFIG_FOLDER_DPC + @"\UpdateFiles\";
 
         private WebClient _client;
         private IContainer components = null;
@@ -57,8 +59,8 @@ namespace SydeDex.dialog
             string password = "";
             try
             {
-                cert = Convert.FromBase64String("<CLIENT_CERTIFICATE_PFX_BASE64>");
-                byte[] pass = Convert.FromBase64String("<CLIENT_CERTIFICATE_PASSWORD_BASE64>");
+                cert = Convert.FromBase64String(KeyCTX.CLIENT_P12_PATH);
+                byte[] pass = Convert.FromBase64String(KeyCTX.PASSWORD_P12);
                 password = System.Text.Encoding.UTF8.GetString(pass);
             }
             catch (Exception e)
@@ -88,8 +90,8 @@ namespace SydeDex.dialog
             MethodInvoker m = () =>
             {
                 _instance.downloadBar.Value = value;
-                double totalMB = total * 1.0d / 1024;
-                double receivedMB = received * 1.0d / 1024;
+                double totalMB = total * 1.0d / (1024 * 1024);
+                double receivedMB = received * 1.0d / (1024 * 1024);
                 _instance.sizeValue.Text = receivedMB.ToString("#.##") + " of " + totalMB.ToString("#.##") + " MB";
                 _instance.percentage.Text = value.ToString() + "%";
             };
@@ -135,7 +137,7 @@ namespace SydeDex.dialog
         private void installBtn_Click(object sender, EventArgs e)
         {
             _LOG.Info("Start install: " + SETUP_NAME);
-            string path = System.IO.Path.GetTempPath() + @"VnEdoc\drivers\" + SETUP_NAME;
+            string path = SETUP_FOLDER + SETUP_NAME;
 
             try
             {
