@@ -73,7 +73,7 @@ namespace SydeDex.Tests
         private static void Licence(string domain)
         {
             File.Delete(Path.Combine(LicenseKey.CONFIG_FOLDER, "datareport.info"));
-            Directory.CreateDirectory(LicenseKey.CONFIG_FOLDER);
+            global::PluginConfig.AppConfig.Config(false);
             LicenseKey.UpdateLicenseInfo(new WebSocketsCmd.Server.LicenseKeyInfo { official = true, Domain = domain, validFrom = "01/01/2026", validTo = "01/01/2027" });
         }
 
