@@ -67,7 +67,9 @@ issue() { # name, CN, extensions, extra ca args...
     openssl pkcs12 -export -in "$name.pem" -inkey "$name.key" -out "$name.pfx" -passout "pass:$PASS" -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 }
 # Mono pairs a stored key with its certificate by the certificate hash, which it computes only
-# for SHA-1 signed certificates: the CA signs the signer with SHA-1.
+# for SHA-1 signed certificates: the CA signs the signer with SHA-1. The signer carries the serial
+# of the application certificate that both DocumentSigners sign messages (id 13) with.
+echo 068BDDF491627B6700401A8F38F309BE5D81CB1F0007 > ca/serial
 issue signer "Security Test Signer" signer -md sha1
 # A second signer that tests put into the store for a while, to make a choice of two.
 issue signer2 "Security Second Signer" signer -md sha1

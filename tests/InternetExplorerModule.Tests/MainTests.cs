@@ -78,7 +78,9 @@ namespace InternetExplorerModule.Tests
         [Fact]
         public void SignMessageAnswers()
         {
-            Assert.StartsWith("1#", Ask(13, "[\"hello\"]"));
+            var answer = Ask(13, "[\"hello\"]");
+            Assert.StartsWith("1#", answer);
+            TestFiles.SignedMessage(answer.Substring(2), "hello");
         }
     }
 

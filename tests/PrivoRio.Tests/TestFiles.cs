@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography.Pkcs;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using Xunit;
@@ -64,6 +66,19 @@ namespace PrivoRio.Tests
             var answer = JObject.Parse(json);
             Assert.Equal(0, (int)answer["code"]);
             Assert.False(string.IsNullOrEmpty((string)answer["data"]));
+        }
+
+        /// <summary>
+        /// Checks that a SignMessage answer is the hex of a CMS SignedData over the text sent,
+        /// signed by the store's signer.
+        /// </summary>
+        public static void SignedMessage(string hex, string text)
+        {
+            var cms = new SignedCms();
+            cms.Decode(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray());
+            cms.CheckSignature(true);
+            Assert.Equal(TestCerts.Signer().SerialNumber, cms.SignerInfos[0].Certificate.SerialNumber);
+            Assert.Equal(text, Encoding.UTF8.GetString(cms.ContentInfo.Content));
         }
     }
 }

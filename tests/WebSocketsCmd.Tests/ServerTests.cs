@@ -168,7 +168,9 @@ namespace WebSocketsCmd.Tests
         {
             using (var client = new Client())
             {
-                Assert.StartsWith("signedmessage:", client.Call(13, "hello"));
+                var answer = client.Call(13, "xin chào");
+                Assert.StartsWith("signedmessage:", answer);
+                TestFiles.SignedMessage(answer.Substring("signedmessage:".Length), "xin chào");
             }
             using (var client = new Client(userAgent: false))
             {
