@@ -143,7 +143,7 @@ namespace InternetExplorerModule.Tests
             Assert.Contains(serial, signer.GetAllCertificates());
             Assert.Contains(serial, Encoding.UTF8.GetString(Convert.FromBase64String(signer.GetAllCertificatesBase64())));
             Assert.NotNull(JObject.Parse(PrivoRio.Common.Utils.GetComputerInfo())["computerName"]);
-            Assert.Equal(1, new PrivoRio.Token.Pkcs11CryptoToken("/usr/lib/softhsm/libsofthsm2.so").CheckToken());
+            Assert.Equal(1, signer.CheckToken());
 
             var viewer = new Thread(() => Assert.Equal(1, signer.ShowCertificateViewer(TestFiles.Args(cert))));
             viewer.Start();
