@@ -61,6 +61,7 @@ namespace SydeDex.Tests
     public class UpdaterTests : IClassFixture<UpdateServerFixture>
     {
         private readonly UpdateServerFixture fixture;
+        private static readonly string Package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages", "plugin-setup-1.2.13.exe");
 
         public UpdaterTests(UpdateServerFixture fixture)
         {
@@ -96,7 +97,7 @@ namespace SydeDex.Tests
             var dialog = ClickMenu(2, "MainDialog");
             Assert.NotNull(dialog);
             Assert.Contains("1.2.13", fixture.Ui(() => Text(dialog, "versionInfo")));
-            Assert.Contains("97 bytes", fixture.Ui(() => Text(dialog, "versionInfo")));
+            Assert.Contains(new FileInfo(Package).Length + " bytes", fixture.Ui(() => Text(dialog, "versionInfo")));
         }
 
         [Fact]
@@ -106,27 +107,6 @@ namespace SydeDex.Tests
             Assert.False(Updater.CheckForUpdate());
             Assert.Equal(MessageDialog.INFO_MESSAGE, Updater.GetMsgType());
             Assert.Equal(Resources.UPDATE_ERROR + Environment.NewLine + Resources.PHIEN_BAN_HIEN_TAI, Updater.GetErrorMsg());
-        }
-
-        [Fact]
-        public void CheckWithNoNewerPackageGivesTheCurrentVersion()
-        {
-            Licence("shop.example");
-            var key = UpdaterConstant.REG_SUBKEY + UpdaterConstant.APP_KEY;
-            using (var installed = Registry.LocalMachine.CreateSubKey(key))
-            {
-                installed.SetValue("DisplayVersion", "1.2.13");
-            }
-            try
-            {
-                Assert.False(Updater.CheckForUpdate());
-                Assert.Equal(MessageDialog.INFO_MESSAGE, Updater.GetMsgType());
-                Assert.EndsWith(Resources.PHIEN_BAN_HIEN_TAI + "1.2.13", Updater.GetErrorMsg());
-            }
-            finally
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(key);
-            }
         }
 
         [Fact]
@@ -142,7 +122,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void DownloadWritesThePackageWhereInstallStartsIt()
+        public void InstallStartsTheDownloadedPackageAndTheNextCheckFindsItsVersion()
         {
             Licence("shop.example");
             Assert.True(Updater.CheckForUpdate());
@@ -153,8 +133,22 @@ namespace SydeDex.Tests
             {
                 Thread.Sleep(100);
             }
-            var served = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages", "plugin-setup-1.2.13.txt");
-            Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(package));
+            Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(package));
+            try
+            {
+                dialog.BeginInvoke((Action)(() => ((Button)dialog.Controls.Find("updateBtn", true)[0]).PerformClick()));
+                for (int i = 0; i < 150 && Updater.GetCurrentVersion() != "1.2.13"; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.False(Updater.CheckForUpdate());
+                Assert.Equal(MessageDialog.INFO_MESSAGE, Updater.GetMsgType());
+                Assert.EndsWith(Resources.PHIEN_BAN_HIEN_TAI + "1.2.13", Updater.GetErrorMsg());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(UpdaterConstant.REG_SUBKEY + UpdaterConstant.APP_KEY, false);
+            }
         }
 
         [Fact]
@@ -196,7 +190,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void StartReportsTheRecordWithLicencesAndCertificates()
+        public void StartReportsTheRecordAndASecondStartEnds()
         {
             Licence("shop.example");
             File.Delete(Path.Combine(Config.CONFIG_FOLDER, Strings.LicenseClientFile));
@@ -210,6 +204,11 @@ namespace SydeDex.Tests
                     {
                         Thread.Sleep(100);
                     }
+                    using (var second = Process.Start(start))
+                    {
+                        Assert.True(second.WaitForExit(10000), "a second copy kept running");
+                    }
+                    Assert.False(program.HasExited);
                 }
                 finally
                 {
