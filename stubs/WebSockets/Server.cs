@@ -73,7 +73,10 @@ namespace WebSockets
                         stream = ssl;
                     }
                     var header = ReadHeader(stream);
-                    if (header == null) return;
+                    if (header == null)
+                    {
+                        return;
+                    }
                     var details = new ConnectionDetails(stream, client, header);
                     using (var service = factory.CreateInstance(details))
                     {
@@ -99,7 +102,10 @@ namespace WebSockets
                 {
                     return Encoding.UTF8.GetString(bytes.ToArray());
                 }
-                if (n > 16384) return null;
+                if (n > 16384)
+                {
+                    return null;
+                }
             }
             return null;
         }

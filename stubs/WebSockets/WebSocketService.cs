@@ -46,7 +46,10 @@ namespace WebSockets.Server.WebSocket
             {
                 var first = stream.ReadByte();
                 var second = stream.ReadByte();
-                if (first < 0 || second < 0) return;
+                if (first < 0 || second < 0)
+                {
+                    return;
+                }
                 var fin = (first & 0x80) != 0;
                 var opcode = first & 0x0F;
                 long length = second & 0x7F;
@@ -59,13 +62,19 @@ namespace WebSockets.Server.WebSocket
                 {
                     var l = ReadExactly(8);
                     length = 0;
-                    foreach (var b in l) length = (length << 8) | b;
+                    foreach (var b in l)
+                    {
+                        length = (length << 8) | b;
+                    }
                 }
                 var mask = (second & 0x80) != 0 ? ReadExactly(4) : null;
                 var payload = ReadExactly((int)length);
                 if (mask != null)
                 {
-                    for (int i = 0; i < payload.Length; i++) payload[i] ^= mask[i % 4];
+                    for (int i = 0; i < payload.Length; i++)
+                    {
+                        payload[i] ^= mask[i % 4];
+                    }
                 }
                 switch (opcode)
                 {
@@ -111,7 +120,10 @@ namespace WebSockets.Server.WebSocket
             else
             {
                 frame.WriteByte(127);
-                for (int i = 7; i >= 0; i--) frame.WriteByte((byte)((long)payload.Length >> (8 * i)));
+                for (int i = 7; i >= 0; i--)
+                {
+                    frame.WriteByte((byte)((long)payload.Length >> (8 * i)));
+                }
             }
             frame.Write(payload, 0, payload.Length);
             Write(frame.ToArray());
@@ -133,7 +145,10 @@ namespace WebSockets.Server.WebSocket
             while (read < count)
             {
                 var n = stream.Read(buffer, read, count - read);
-                if (n <= 0) throw new EndOfStreamException();
+                if (n <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
                 read += n;
             }
             return buffer;

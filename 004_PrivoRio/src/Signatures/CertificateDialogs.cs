@@ -38,7 +38,10 @@ namespace PrivoRio.Signatures
                     cert.SerialNumber
                 }));
             }
-            if (list.Items.Count > 0) list.Items[0].Selected = true;
+            if (list.Items.Count > 0)
+            {
+                list.Items[0].Selected = true;
+            }
             list.DoubleClick += (s, e) => Accept();
             var ok = new Button { Name = "okButton", Text = vi ? "Đồng ý" : "OK", Width = 90 };
             var cancel = new Button { Name = "cancelButton", Text = vi ? "Hủy" : "Cancel", Width = 90, DialogResult = DialogResult.Cancel };
@@ -54,7 +57,10 @@ namespace PrivoRio.Signatures
 
         private void Accept()
         {
-            if (list.SelectedIndices.Count == 0) return;
+            if (list.SelectedIndices.Count == 0)
+            {
+                return;
+            }
             SelectedCertificate = certificates[list.SelectedIndices[0]];
             DialogResult = DialogResult.OK;
         }
@@ -70,7 +76,10 @@ namespace PrivoRio.Signatures
             {
                 using (var dialog = new CertificateListDialog(certificates, language))
                 {
-                    if (dialog.ShowDialog() == DialogResult.OK) chosen = dialog.SelectedCertificate;
+                    if (dialog.ShowDialog() == DialogResult.OK)
+                    {
+                        chosen = dialog.SelectedCertificate;
+                    }
                 }
             });
             return chosen;
@@ -99,7 +108,10 @@ namespace PrivoRio.Signatures
             var fields = new ListView { Name = "fields", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
             fields.Columns.Add("Field", 150);
             fields.Columns.Add("Value", 390);
-            void Add(string name, string value) => fields.Items.Add(new ListViewItem(new[] { name, value }));
+            void Add(string name, string value)
+            {
+                fields.Items.Add(new ListViewItem(new[] { name, value }));
+            }
             Add("Version", "V" + cert.Version);
             Add("Serial number", cert.SerialNumber);
             Add("Signature algorithm", cert.SignatureAlgorithm.FriendlyName ?? cert.SignatureAlgorithm.Value);

@@ -42,7 +42,10 @@ namespace PrivoRio.Signatures
 
         public X509Certificate2 GetCertificateBySerial(string serial)
         {
-            if (string.IsNullOrEmpty(serial)) return null;
+            if (string.IsNullOrEmpty(serial))
+            {
+                return null;
+            }
             return StoreCertificates().Where(c => SameSerial(c, serial)).OrderByDescending(c => c.HasPrivateKey).FirstOrDefault();
         }
 
@@ -63,13 +66,17 @@ namespace PrivoRio.Signatures
                 err = (int)ReturnCode.CertificateNotFound;
                 return null;
             }
-            if (clearPin) ClearPINCache(cert);
+            if (clearPin)
+            {
+                ClearPINCache(cert);
+            }
             return cert;
         }
 
         public X509Certificate2 LoadCertificateFromWindowsStore()
         {
-            return LoadCertificateFromWindowsStore(out _, "en", false, false);
+            int err;
+            return LoadCertificateFromWindowsStore(out err, "en", false, false);
         }
 
         public X509Certificate2 LoadCertificateFromWindowsStore(out int err, string language, bool onlyToken, bool pkcs11)
@@ -88,7 +95,10 @@ namespace PrivoRio.Signatures
         /// </summary>
         public void ClearPINCache(X509Certificate2 cert)
         {
-            if (cert != null) Utils.LOG("CertificateHandle.ClearPINCache", cert.SerialNumber);
+            if (cert != null)
+            {
+                Utils.LOG("CertificateHandle.ClearPINCache", cert.SerialNumber);
+            }
         }
 
         #endregion
@@ -103,7 +113,8 @@ namespace PrivoRio.Signatures
 
         public string GetCertInfo(string language, bool onlyToken, bool pkcs11)
         {
-            var cert = LoadCertificateFromWindowsStore(out _, language, onlyToken, pkcs11);
+            int err;
+            var cert = LoadCertificateFromWindowsStore(out err, language, onlyToken, pkcs11);
             return cert == null ? "" : Info(cert);
         }
 
@@ -232,7 +243,7 @@ namespace PrivoRio.Signatures
             {
                 return (int)check();
             }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is System.Security.Cryptography.CryptographicException)
+            catch (Exception ex)
             {
                 Utils.LOG("CertificateHandle", ex.Message);
                 return (int)CertificateStatus.InvalidInput;
@@ -241,28 +252,49 @@ namespace PrivoRio.Signatures
 
         private static CertificateStatus ValidTime(X509Certificate2 cert, DateTime time)
         {
-            if (time < cert.NotBefore) return CertificateStatus.NotYetValid;
-            if (time > cert.NotAfter) return CertificateStatus.Expired;
+            if (time < cert.NotBefore)
+            {
+                return CertificateStatus.NotYetValid;
+            }
+            if (time > cert.NotAfter)
+            {
+                return CertificateStatus.Expired;
+            }
             return CertificateStatus.Valid;
         }
 
         private CertificateStatus Validate(X509Certificate2 cert, string issuerBase64, DateTime time)
         {
             var status = ValidTime(cert, time);
-            if (status != CertificateStatus.Valid) return status;
+            if (status != CertificateStatus.Valid)
+            {
+                return status;
+            }
             var issuer = FindIssuer(cert, issuerBase64);
-            if (issuer == null) return CertificateStatus.IssuerNotFound;
+            if (issuer == null)
+            {
+                return CertificateStatus.IssuerNotFound;
+            }
             return SignedBy(cert, issuer) ? CertificateStatus.Valid : CertificateStatus.NotSignedByIssuer;
         }
 
         private CertificateStatus Ocsp(X509Certificate2 cert, string issuerBase64, string url)
         {
             var issuer = FindIssuer(cert, issuerBase64);
-            if (issuer == null) return CertificateStatus.IssuerNotFound;
+            if (issuer == null)
+            {
+                return CertificateStatus.IssuerNotFound;
+            }
             var bcCert = Bc(cert);
             var bcIssuer = Bc(issuer);
-            if (string.IsNullOrEmpty(url)) url = AccessLocation(bcCert, AccessDescription.IdADOcsp);
-            if (string.IsNullOrEmpty(url)) return CertificateStatus.OcspError;
+            if (string.IsNullOrEmpty(url))
+            {
+                url = AccessLocation(bcCert, AccessDescription.IdADOcsp);
+            }
+            if (string.IsNullOrEmpty(url))
+            {
+                return CertificateStatus.OcspError;
+            }
             try
             {
                 var id = new CertificateID(CertificateID.HashSha1, bcIssuer, bcCert.SerialNumber);
@@ -275,17 +307,29 @@ namespace PrivoRio.Signatures
                     answer = client.UploadData(url, "POST", generator.Generate().GetEncoded());
                 }
                 var response = new OcspResp(answer);
-                if (response.Status != OcspRespStatus.Successful) return CertificateStatus.OcspError;
+                if (response.Status != OcspRespStatus.Successful)
+                {
+                    return CertificateStatus.OcspError;
+                }
                 var basic = (BasicOcspResp)response.GetResponseObject();
                 var responder = basic.GetCerts().FirstOrDefault(c => SignedBy(c, bcIssuer)) ?? bcIssuer;
-                if (!basic.Verify(responder.GetPublicKey())) return CertificateStatus.OcspError;
+                if (!basic.Verify(responder.GetPublicKey()))
+                {
+                    return CertificateStatus.OcspError;
+                }
                 var single = basic.Responses.FirstOrDefault(r => r.GetCertID().Equals(id));
-                if (single == null) return CertificateStatus.OcspError;
+                if (single == null)
+                {
+                    return CertificateStatus.OcspError;
+                }
                 var state = single.GetCertStatus();
-                if (state == null) return CertificateStatus.Valid;
+                if (state == null)
+                {
+                    return CertificateStatus.Valid;
+                }
                 return state is RevokedStatus ? CertificateStatus.Revoked : CertificateStatus.OcspUnknown;
             }
-            catch (Exception ex) when (ex is WebException || ex is IOException || ex is OcspException || ex is InvalidCastException)
+            catch (Exception ex)
             {
                 Utils.LOG("CertificateHandle.CheckOCSP", ex.Message);
                 return CertificateStatus.OcspError;
@@ -295,10 +339,19 @@ namespace PrivoRio.Signatures
         private CertificateStatus Crl(X509Certificate2 cert, string issuerBase64, string url, DateTime time)
         {
             var issuer = FindIssuer(cert, issuerBase64);
-            if (issuer == null) return CertificateStatus.IssuerNotFound;
+            if (issuer == null)
+            {
+                return CertificateStatus.IssuerNotFound;
+            }
             var bcCert = Bc(cert);
-            if (string.IsNullOrEmpty(url)) url = CrlLocation(bcCert);
-            if (string.IsNullOrEmpty(url)) return CertificateStatus.CrlError;
+            if (string.IsNullOrEmpty(url))
+            {
+                url = CrlLocation(bcCert);
+            }
+            if (string.IsNullOrEmpty(url))
+            {
+                return CertificateStatus.CrlError;
+            }
             try
             {
                 byte[] data;
@@ -307,12 +360,15 @@ namespace PrivoRio.Signatures
                     data = client.DownloadData(url);
                 }
                 var crl = new X509CrlParser().ReadCrl(data);
-                if (crl == null) return CertificateStatus.CrlError;
+                if (crl == null)
+                {
+                    return CertificateStatus.CrlError;
+                }
                 crl.Verify(Bc(issuer).GetPublicKey());
                 var entry = crl.GetRevokedCertificate(bcCert.SerialNumber);
                 return entry != null && entry.RevocationDate <= time.ToUniversalTime() ? CertificateStatus.Revoked : CertificateStatus.Valid;
             }
-            catch (Exception ex) when (ex is WebException || ex is IOException || ex is Org.BouncyCastle.Security.GeneralSecurityException || ex is Org.BouncyCastle.Crypto.CryptoException)
+            catch (Exception ex)
             {
                 Utils.LOG("CertificateHandle.CheckCRL", ex.Message);
                 return CertificateStatus.CrlError;
@@ -331,7 +387,10 @@ namespace PrivoRio.Signatures
             }
             var candidates = new List<X509Certificate2>();
             var saved = FileUtils.ReadFileToByte(ISSUER_FILE);
-            if (saved != null) candidates.Add(new X509Certificate2(saved));
+            if (saved != null)
+            {
+                candidates.Add(new X509Certificate2(saved));
+            }
             foreach (var location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
             {
                 foreach (var name in new[] { StoreName.CertificateAuthority, StoreName.Root })
@@ -368,7 +427,10 @@ namespace PrivoRio.Signatures
         private static string AccessLocation(BcCertificate cert, DerObjectIdentifier method)
         {
             var value = cert.GetExtensionValue(X509Extensions.AuthorityInfoAccess);
-            if (value == null) return null;
+            if (value == null)
+            {
+                return null;
+            }
             var access = AuthorityInformationAccess.GetInstance(X509ExtensionUtilities.FromExtensionValue(value));
             return access.GetAccessDescriptions().Where(d => d.AccessMethod.Equals(method))
                 .Select(d => d.AccessLocation).Where(n => n.TagNo == GeneralName.UniformResourceIdentifier)
@@ -378,7 +440,10 @@ namespace PrivoRio.Signatures
         private static string CrlLocation(BcCertificate cert)
         {
             var value = cert.GetExtensionValue(X509Extensions.CrlDistributionPoints);
-            if (value == null) return null;
+            if (value == null)
+            {
+                return null;
+            }
             var points = CrlDistPoint.GetInstance(X509ExtensionUtilities.FromExtensionValue(value));
             return points.GetDistributionPoints().Select(p => p.DistributionPointName)
                 .Where(n => n != null && n.Type == DistributionPointName.FullName)
@@ -392,7 +457,10 @@ namespace PrivoRio.Signatures
         /// </summary>
         private static DateTime ParseTime(string time)
         {
-            if (string.IsNullOrWhiteSpace(time)) return DateTime.Now;
+            if (string.IsNullOrWhiteSpace(time))
+            {
+                return DateTime.Now;
+            }
             return DateTime.ParseExact(time.Trim(), new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
         }
 
@@ -458,7 +526,10 @@ namespace PrivoRio.Signatures
                 err = (int)ReturnCode.CertificateNotFound;
                 return null;
             }
-            if (certs.Count == 1 && !ShowCertListDialog) return certs[0];
+            if (certs.Count == 1 && !ShowCertListDialog)
+            {
+                return certs[0];
+            }
             return CertificateListDialog.Choose(certs, language);
         }
 

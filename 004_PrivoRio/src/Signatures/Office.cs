@@ -77,9 +77,21 @@ namespace PrivoRio.Signatures
             }
         }
 
-        private string DigestUrl => Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url;
+        private string DigestUrl
+        {
+            get
+            {
+                return Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url;
+            }
+        }
 
-        private string SignatureUrl => Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigRSASHA1Url : SignedXml.XmlDsigRSASHA256Url;
+        private string SignatureUrl
+        {
+            get
+            {
+                return Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigRSASHA1Url : SignedXml.XmlDsigRSASHA256Url;
+            }
+        }
 
         private string Digest(byte[] bytes)
         {
@@ -105,7 +117,10 @@ namespace PrivoRio.Signatures
         {
             var types = LoadXml(parts["[Content_Types].xml"]);
             var number = 1;
-            while (parts.ContainsKey("_xmlsignatures/sig" + number + ".xml")) number++;
+            while (parts.ContainsKey("_xmlsignatures/sig" + number + ".xml"))
+            {
+                number++;
+            }
             var sigPart = "_xmlsignatures/sig" + number + ".xml";
             const string originPart = "_xmlsignatures/origin.sigs";
             const string originRels = "_xmlsignatures/_rels/origin.sigs.rels";
@@ -120,7 +135,10 @@ namespace PrivoRio.Signatures
             var sigRels = parts.ContainsKey(originRels) ? LoadXml(parts[originRels]) : NewRelationships();
             AddRelationship(sigRels, SignatureRelType, "sig" + number + ".xml");
             parts[originRels] = ToBytes(sigRels);
-            if (!parts.ContainsKey(originPart)) parts[originPart] = new byte[0];
+            if (!parts.ContainsKey(originPart))
+            {
+                parts[originPart] = new byte[0];
+            }
 
             var doc = new XmlDocument { PreserveWhitespace = true };
             var package = doc.CreateElement("Object", SignedXml.XmlDsigNamespaceUrl);
@@ -287,7 +305,10 @@ namespace PrivoRio.Signatures
         {
             var used = new HashSet<string>(Relationships(rels).Select(r => r.GetAttribute("Id")));
             var n = 1;
-            while (used.Contains("rId" + n)) n++;
+            while (used.Contains("rId" + n))
+            {
+                n++;
+            }
             var rel = rels.CreateElement("Relationship", RelsNs);
             rel.SetAttribute("Id", "rId" + n);
             rel.SetAttribute("Type", type);
@@ -299,7 +320,10 @@ namespace PrivoRio.Signatures
         {
             var elements = types.DocumentElement.ChildNodes.OfType<XmlElement>().ToList();
             var over = elements.FirstOrDefault(e => e.LocalName == "Override" && string.Equals(e.GetAttribute("PartName"), "/" + name, StringComparison.OrdinalIgnoreCase));
-            if (over != null) return over.GetAttribute("ContentType");
+            if (over != null)
+            {
+                return over.GetAttribute("ContentType");
+            }
             var ext = Path.GetExtension(name).TrimStart('.');
             var def = elements.FirstOrDefault(e => e.LocalName == "Default" && string.Equals(e.GetAttribute("Extension"), ext, StringComparison.OrdinalIgnoreCase));
             return def?.GetAttribute("ContentType") ?? "application/octet-stream";

@@ -81,7 +81,10 @@ namespace PrivoRio.Signatures
                 {
                     for (int i = 0; i < document.PageCount; i++)
                     {
-                        if (i == pageIndex) continue;
+                        if (i == pageIndex)
+                        {
+                            continue;
+                        }
                         // XGraphics measures from the top of the page, the signature rectangle from
                         // its bottom.
                         var page = document.Pages[i];
@@ -153,7 +156,13 @@ namespace PrivoRio.Signatures
                 this.cert = cert;
             }
 
-            public string CertificateName => cert.GetNameInfo(X509NameType.SimpleName, false);
+            public string CertificateName
+            {
+                get
+                {
+                    return cert.GetNameInfo(X509NameType.SimpleName, false);
+                }
+            }
 
             public Task<int> GetSignatureSizeAsync()
             {
