@@ -198,6 +198,7 @@ namespace PrivoRio
             else
             {
                 this.Cursor = Cursors.Default;
+                _indexMouseDown = -1;
             }
 
             // The handles are checked after the body, so a press on a handle overrides index 8.
@@ -356,11 +357,11 @@ namespace PrivoRio
         {
             base.OnPaint(e);
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-            Pen p = new Pen(Color.Red, 1);
-            Pen m = new Pen(Color.Blue, 2);
-            Pen m2 = new Pen(Color.Blue, 1);
-            Brush b = new SolidBrush(Color.Red);
-            Brush b2 = new SolidBrush(Color.Blue);
+            using Pen p = new Pen(Color.Red, 1);
+            using Pen m = new Pen(Color.Blue, 2);
+            using Pen m2 = new Pen(Color.Blue, 1);
+            using Brush b = new SolidBrush(Color.Red);
+            using Brush b2 = new SolidBrush(Color.Blue);
 
             if (_showRecComment)
             {
@@ -496,7 +497,7 @@ namespace PrivoRio
         {
             if (Logo == null) return;
 
-            var intLogo = ScaleImage(Logo, _currentRectange.Width, _currentRectange.Height);
+            using var intLogo = ScaleImage(Logo, _currentRectange.Width, _currentRectange.Height);
 
             var recText = new Rectangle(_currentRectange.X, _currentRectange.Y, _currentRectange.Width, _currentRectange.Height);
 
@@ -516,7 +517,7 @@ namespace PrivoRio
 
             if (Logo == null) return;
 
-            var intLogo = ScaleImage(Logo, (_currentRectange.Width * 40) / 100, _currentRectange.Height);
+            using var intLogo = ScaleImage(Logo, (_currentRectange.Width * 40) / 100, _currentRectange.Height);
 
             var recImage = new Rectangle(_currentRectange.X, _currentRectange.Y,
                     (_currentRectange.Width * 40) / 100, _currentRectange.Height);

@@ -43,6 +43,10 @@ namespace PrivoRio.Tests
             var box = new Box();
             box.Drag(new Point(50, 50), new Point(60, 55), new Point(80, 45));
             Assert.Equal(new Rectangle(50, 15, 150, 80), box.GetCurrentRec());
+
+            // a press outside the box and its handles moves nothing
+            box.Drag(new Point(400, 500), new Point(450, 550));
+            Assert.Equal(new Rectangle(50, 15, 150, 80), box.GetCurrentRec());
         }
 
         [Fact]
