@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -76,6 +77,12 @@ namespace InternetExplorerModule.Tests
         }
 
         [Fact]
+        public void RequestThatFailsIsStillAnswered()
+        {
+            Assert.Equal(-1, (int)JObject.Parse(Ask(13, "[{\"text\":\"hello\"}]"))["code"]);
+        }
+
+        [Fact]
         public void SignMessageAnswers()
         {
             var answer = Ask(13, "[\"hello\"]");
@@ -115,12 +122,22 @@ namespace InternetExplorerModule.Tests
             var items = JsonConvert.SerializeObject(new[]
             {
                 JsonConvert.SerializeObject(new { type = "PKCS1", data = hash }),
-                JsonConvert.SerializeObject(new { type = "PDF", data = pdf, sigOptions = box })
+                JsonConvert.SerializeObject(new { type = "PDF", data = pdf, sigOptions = box }),
+                JsonConvert.SerializeObject(new { type = "PAdES", data = pdf })
             });
             list = JsonConvert.DeserializeObject<string[]>(signer.SinArrDataAdvanced(TestFiles.Args(items, serial)));
-            Assert.Equal(2, list.Length);
+            Assert.Equal(3, list.Length);
             Assert.Equal(serial, (string)JObject.Parse(list[0])["serial"]);
             TestFiles.Signed(list[1]);
+            var pades = Convert.FromBase64String((string)JObject.Parse(list[2])["data"]);
+            var digest = SHA256.Create().ComputeHash(Convert.FromBase64String(pdf));
+            Assert.True(TestCerts.Signer().GetRSAPublicKey().VerifyHash(digest, pades, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [Fact]
+        public void Bytes2StringKeepsLineBreaks()
+        {
+            Assert.Equal("a\r\nb\nc", new WebSocketsCmd.Server.JsonConverter().Bytes2String(Encoding.UTF8.GetBytes("a\r\nb\nc")));
         }
 
         [Fact]

@@ -67,10 +67,10 @@ namespace InternetExplorerModule
             set
             {
                 m_scriptCallbackObject = value;
+                // the handler is connected once, whichever object is set
+                RemoveEventHandler(new PluginDelegate(TriggerScriptCallback), EventCondition.FireToNoSubscriber);
                 if (m_scriptCallbackObject != null)
                     AddEventHandler(new PluginDelegate(TriggerScriptCallback), EventCondition.FireToNoSubscriber);
-                else
-                    RemoveEventHandler(new PluginDelegate(TriggerScriptCallback), EventCondition.FireToNoSubscriber);
             }
         }
 
@@ -95,6 +95,10 @@ namespace InternetExplorerModule
             lock (m_EventLock)
             {
                 pObj = m_scriptCallbackObject;
+            }
+            if (pObj == null)
+            {
+                return;
             }
 
             // get the type so we can fire the event

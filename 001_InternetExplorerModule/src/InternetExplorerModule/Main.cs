@@ -224,6 +224,7 @@ namespace InternetExplorerModule
             catch (Exception e)
             {
                 Utils.LOG("Main::Handle", e.Message);
+                Send(DocumentSigner.CreateJsonResult(-1, "", "Request_Failed") + "#" + callback);
             }
 
         }

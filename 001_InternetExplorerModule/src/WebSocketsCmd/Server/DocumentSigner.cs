@@ -635,26 +635,26 @@ namespace WebSocketsCmd.Server
                     }
                     else if (objData.type.Equals(Constants.PAdES))
                     {
-                        //1. sha1
+                        //1. sha256
                         int ret0 = 3;
-                        byte[] rsSHA1 = null;
+                        byte[] rsSHA256 = null;
                         try
                         {
-                            SHA1Managed sHA1Managed = new SHA1Managed();
+                            SHA256Managed sHA256Managed = new SHA256Managed();
                             UnicodeEncoding ByteConverter = new UnicodeEncoding();
-                            rsSHA1 = sHA1Managed.ComputeHash(Convert.FromBase64String(objData.data));
+                            rsSHA256 = sHA256Managed.ComputeHash(Convert.FromBase64String(objData.data));
                         }
                         catch (Exception ex)
                         {
                             ret0 = 1;
-                            PrivoRio.Common.Utils.LOG("ComputeHash SHA1 >> ", ex.Message);
+                            PrivoRio.Common.Utils.LOG("ComputeHash SHA256 >> ", ex.Message);
                         }
                         byte[] rawSigned = null;
                         string serial = null;
-                        if (rsSHA1 != null)
+                        if (rsSHA256 != null)
                         {
                             //2. ky
-                            PrivoRio.Signatures.Cms cms = new PrivoRio.Signatures.Cms(rsSHA1);
+                            PrivoRio.Signatures.Cms cms = new PrivoRio.Signatures.Cms(rsSHA256);
 
                             System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
                             ret0 = cms.SignHash(out rawSigned, selectedCertificate1);
@@ -723,7 +723,9 @@ namespace WebSocketsCmd.Server
                 System.Threading.Thread thread = new System.Threading.Thread(
                    delegate (object param)
                    {
-                       DialogResult resul = openFileDialog1.ShowDialog(new Form() { TopMost = true, WindowState = FormWindowState.Minimized });
+                       Form owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized };
+                       DialogResult resul = openFileDialog1.ShowDialog(owner);
+                       owner.Dispose();
                        if (DialogResult.OK == resul)
                        {
                            string _byte64Encoding = Convert.ToBase64String(PrivoRio.Common.FileUtils.ReadFileToByte(openFileDialog1.FileName));
@@ -740,6 +742,7 @@ namespace WebSocketsCmd.Server
                 {
                     _thread.Join();
                 }
+                openFileDialog1.Dispose();
             }
             catch (Exception e)
             {
@@ -1084,7 +1087,7 @@ namespace WebSocketsCmd.Server
                         Utils.LOG("ClearPinCache", "ClearPinCache now");
 
                         // clear the PIN cache of every certificate in the list
-                        foreach (string serial in ListCertificateForClear)
+                        foreach (string serial in ListCertificateForClear.ToArray())
                         {
                             System.Security.Cryptography.X509Certificates.X509Certificate2 c = cert.GetCertificateBySerial(serial);
                             cert.ClearPINCache(c);
@@ -1104,7 +1107,7 @@ namespace WebSocketsCmd.Server
                                 Utils.LOG("ClearPinCache", "ClearPinCache now");
 
                                 // clear the PIN cache of every certificate in the list
-                                foreach (string serial in ListCertificateForClear)
+                                foreach (string serial in ListCertificateForClear.ToArray())
                                 {
                                     System.Security.Cryptography.X509Certificates.X509Certificate2 c = cert.GetCertificateBySerial(serial);
                                     cert.ClearPINCache(c);

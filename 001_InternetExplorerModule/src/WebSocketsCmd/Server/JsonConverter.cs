@@ -1,7 +1,6 @@
 namespace WebSocketsCmd.Server;
 
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,11 +41,6 @@ public class JsonConverter
                             using (Newtonsoft.Json.JsonTextWriter writer = new Newtonsoft.Json.JsonTextWriter(writeStream))
                             {
                                 JsonSerializer serializer = new JsonSerializer();
-                                // The streamed path uses JavaScriptDateTimeConverter and drops
-                                // null members, so its JSON can differ from the in-memory
-                                // SerializeObject output for the same object.
-                                serializer.Converters.Add(new JavaScriptDateTimeConverter());
-                                serializer.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
                                 serializer.Serialize(writer, obj);
                                 writeStream.Close();
                             }
@@ -250,15 +244,8 @@ public class JsonConverter
             FileUtils.WriteFileFromByte(input, tempFilePath);
             using (StreamReader reader = new StreamReader(tempFilePath))
             {
-                StringBuilder sb = new StringBuilder();
-                string line;
-                // ReadLine drops line breaks, so "a\r\nb" becomes "ab"; the result is not a
-                // byte-exact round trip.
-                while ((line = reader.ReadLine()) != null)
-                {
-                    sb.Append(line);
-                }
-                result = sb.ToString();
+                // ReadToEnd keeps the line breaks, so "a\r\nb" stays "a\r\nb".
+                result = reader.ReadToEnd();
             }
         }
         catch (Exception exception)
