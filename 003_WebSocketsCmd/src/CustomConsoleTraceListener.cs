@@ -14,7 +14,7 @@ namespace WebSocketsCmd
             string str2;
             string str3;
             string str4;
-            string message = string.Format(format, args);
+            string message = args == null ? format : string.Format(format, args);
             TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
             if (utcOffset < TimeSpan.Zero)
             {
@@ -30,7 +30,7 @@ namespace WebSocketsCmd
             }
             else
             {
-                str3 = string.Format("UTC{0}{1}", str2, utcOffset);
+                str3 = string.Format("UTC{0}{1}", str2, utcOffset.Duration());
             }
             string str5 = string.Format("{0} {1}", DateTime.Now, str3);
             string str6 = string.Format("{0} [Thread-{1}] {2}", str5, Thread.CurrentThread.ManagedThreadId, message);
@@ -59,7 +59,7 @@ namespace WebSocketsCmd
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
         {
-            this.TraceEvent(eventCache, source, eventType, id, message, new object[0]);
+            this.TraceEvent(eventCache, source, eventType, id, message, null);
         }
 
         // NoInlining, PERIOD.

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -81,6 +83,31 @@ namespace WebSocketsCmd.Tests
         public void EmptyArgumentListGivesInvalidInput()
         {
             Assert.Equal((int)CertificateStatus.InvalidInput, signer.CheckOCSP(new JArray()));
+        }
+
+        [Fact]
+        public void Bytes2StringKeepsLineBreaks()
+        {
+            Assert.Equal("a\r\nb\nc", new WebSocketsCmd.Server.JsonConverter().Bytes2String(Encoding.UTF8.GetBytes("a\r\nb\nc")));
+        }
+
+        [Fact]
+        public void TraceListenerWritesAMessageWithBraces()
+        {
+            var console = Console.Out;
+            var output = new StringWriter();
+            var source = new TraceSource("WebSocketsCmd", SourceLevels.All);
+            source.Listeners.Add(new CustomConsoleTraceListener());
+            try
+            {
+                Console.SetOut(output);
+                source.TraceEvent(TraceEventType.Information, 0, "{\"FUNC_ID\":11}");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("] {\"FUNC_ID\":11}", output.ToString());
         }
     }
 }

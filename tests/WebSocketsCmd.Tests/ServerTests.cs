@@ -61,6 +61,7 @@ namespace WebSocketsCmd.Tests
 
         public Client(string origin = "https://shop.example", bool userAgent = true)
         {
+            tcp.ReceiveTimeout = 10000;
             ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => c.GetCertHashString() == TestCerts.Load("localhost.cer").GetCertHashString());
             ssl.AuthenticateAsClient("localhost");
             var request = "GET /connect HTTP/1.1\r\nHost: localhost\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Version: 13\r\n"
@@ -184,6 +185,17 @@ namespace WebSocketsCmd.Tests
             using (var client = new Client())
             {
                 Assert.Contains("Invalid input format", client.Ask("{not json"));
+            }
+        }
+
+        [Fact]
+        public void RequestThatFailsIsStillAnswered()
+        {
+            using (var client = new Client())
+            {
+                var answer = client.Ask("{\"FUNC_ID\":13,\"FUNC_ARGS\":[{\"text\":\"hello\"}],\"FUNC_CALLBACK\":\"cb\"}");
+                Assert.EndsWith("#cb", answer);
+                Assert.Equal(-1, (int)JObject.Parse(answer.Substring(0, answer.Length - 3))["code"]);
             }
         }
 

@@ -743,11 +743,13 @@ namespace WebSocketsCmd.Server
                 var Listthread = new List<Thread>();
                 var thread = new Thread((ParameterizedThreadStart)(param =>
                 {
-                    DialogResult dialogResult = openFileDialog1.ShowDialog((IWin32Window)new Form()
+                    var owner = new Form()
                     {
                         TopMost = true,
                         WindowState = FormWindowState.Minimized
-                    });
+                    };
+                    DialogResult dialogResult = openFileDialog1.ShowDialog((IWin32Window)owner);
+                    owner.Dispose();
                     if (DialogResult.OK == dialogResult)
                     {
                         PluginFileInfo pfileInfo = null;
@@ -778,6 +780,7 @@ namespace WebSocketsCmd.Server
                 {
                     t.Join();
                 }
+                openFileDialog1.Dispose();
 
             }
             catch (Exception ex)
@@ -1143,7 +1146,7 @@ namespace WebSocketsCmd.Server
                     {
                         var certificate = new CertificateHandle();
                         Utils.LOG("DocumentSigner.ClearPinCache", "Clear PIN ALL Certificate Used");
-                        foreach (String serial in ListCertificateForClear)
+                        foreach (String serial in ListCertificateForClear.ToArray())
                         {
                             X509Certificate2 cert = certificate.GetCertificateBySerial(serial);
                             certificate.ClearPINCache(cert);
@@ -1159,7 +1162,7 @@ namespace WebSocketsCmd.Server
                             var certificate = new CertificateHandle();
 
                             Utils.LOG("DocumentSigner.ClearPinCache", "Clear PIN ALL Certificate Used");
-                            foreach (String serial in ListCertificateForClear)
+                            foreach (String serial in ListCertificateForClear.ToArray())
                             {
                                 X509Certificate2 cert = certificate.GetCertificateBySerial(serial);
                                 certificate.ClearPINCache(cert);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using PrivoRio.Common;
 
 namespace WebSocketsCmd.Server
@@ -44,11 +43,6 @@ namespace WebSocketsCmd.Server
                         using (var writer = new JsonTextWriter(sw))
                         {
                             var serialize = new JsonSerializer();
-                            // This fallback writes dates in JavaScript form and leaves out null
-                            // members, so its text can differ from the output of the first
-                            // attempt.
-                            serialize.Converters.Add(new JavaScriptDateTimeConverter());
-                            serialize.NullValueHandling = NullValueHandling.Ignore;
                             serialize.Serialize(writer, obj);
                             sw.Close();
                         }
@@ -269,17 +263,9 @@ namespace WebSocketsCmd.Server
 
                 using (var sr = new StreamReader(strFile))
                 {
-                    var sb = new System.Text.StringBuilder();
-                    string temp;
-
-                    // ReadLine drops the line breaks, so "a\r\nb" becomes "ab"; the text is
+                    // ReadToEnd keeps the line breaks, so "a\r\nb" stays "a\r\nb"; the text is
                     // decoded by StreamReader's default detection.
-                    while ((temp = sr.ReadLine()) != null)
-                    {
-                        sb.Append(temp);
-                    }
-
-                    result = sb.ToString();
+                    result = sr.ReadToEnd();
                 }
             }
             catch (Exception ex)

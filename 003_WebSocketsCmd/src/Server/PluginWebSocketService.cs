@@ -26,12 +26,12 @@ namespace WebSocketsCmd.Server
 
         protected override void OnTextFrame(string text)
         {
+            string strCallbackFunction = DocumentSigner.STRING_EMPTY;
             try
             {
                 JObject jsonObject = null;
                 int funcId = -1;
                 JArray arrArgument = null;
-                string strCallbackFunction = DocumentSigner.STRING_EMPTY;
                 string result = "";
                 try
                 {
@@ -225,6 +225,7 @@ namespace WebSocketsCmd.Server
             catch (Exception e)
             {
                 _logger.Error(this.GetType(), e);
+                base.Send(DocumentSigner.CreateJsonResult(-1, DocumentSigner.STRING_EMPTY, "Request failed") + DocumentSigner.STRING_ARG_SPLITTER + strCallbackFunction);
             }
         }
 
