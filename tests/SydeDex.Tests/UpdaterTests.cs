@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -83,10 +84,22 @@ namespace SydeDex.Tests
 
         private static string Text(Form form, string control) => form.Controls.Find(control, true)[0].Text;
 
-        /// <summary>Clicks a tray menu item and gives back the window it left open.</summary>
-        private Form ClickMenu(int item, string window) => fixture.Ui(() =>
+        /// <summary>
+        /// Clicks a tray menu item, from the keyboard or with a mouse button as the menu passes it
+        /// on, and gives back the window it left open.
+        /// </summary>
+        private Form ClickMenu(int item, string window, MouseButtons button = MouseButtons.None) => fixture.Ui(() =>
         {
-            new ContextMenus().Create(new ProcessIcon()).Items[item].PerformClick();
+            var menuItem = new ContextMenus().Create(new ProcessIcon()).Items[item];
+            if (button == MouseButtons.None)
+            {
+                menuItem.PerformClick();
+            }
+            else
+            {
+                typeof(ToolStripItem).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(menuItem, new object[] { new MouseEventArgs(button, 1, 0, 0, 0) });
+            }
             return Shown(window);
         });
 
@@ -152,6 +165,30 @@ namespace SydeDex.Tests
         }
 
         [Fact]
+        public void UpdateDialogOpensAgainAfterAFailedDownload()
+        {
+            Licence("shop.example");
+            using (var gone = new UpdateServer.Server(8901, fixture.Records))
+            {
+                gone.Start();
+                UpdaterConstant.ENPOINT_URL = "http://127.0.0.1:8901";
+                Assert.True(Updater.CheckForUpdate());
+            }
+            var failed = fixture.Ui(() => { UpdateDialog.ShowInstance(); return Shown("UpdateDialog"); });
+            for (int i = 0; i < 100 && !failed.IsDisposed; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(failed.IsDisposed);
+
+            UpdaterConstant.LoadConfig();
+            Assert.True(Updater.CheckForUpdate());
+            var dialog = fixture.Ui(() => { UpdateDialog.ShowInstance(); return Shown("UpdateDialog"); });
+            Assert.NotNull(dialog);
+            Assert.NotSame(failed, dialog);
+        }
+
+        [Fact]
         public void ConfigurationSaveKeepsTheProxySettingsForLoadConfig()
         {
             try
@@ -184,7 +221,7 @@ namespace SydeDex.Tests
         [Fact]
         public void AboutShowsTheContacts()
         {
-            var about = ClickMenu(0, "About");
+            var about = ClickMenu(0, "About", MouseButtons.Left);
             Assert.NotNull(about);
             Assert.Contains(UpdaterConstant.ABOUT_EMAIL, fixture.Ui(() => Text(about, "info")));
         }

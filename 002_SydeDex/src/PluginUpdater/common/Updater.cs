@@ -88,7 +88,10 @@ namespace PluginUpdater.common
             {
                 return "";
             }
-            return (string)sk1.GetValue("DisplayVersion");
+            using (sk1)
+            {
+                return (string)sk1.GetValue("DisplayVersion");
+            }
         }
 
         public static bool CheckForUpdate()

@@ -69,7 +69,7 @@ namespace SydeDex.common
                 var fileInfo = Path.Combine(CONFIG_FOLDER, Strings.LicenseClientFile);
                 // The info is collected before this check, so the work is done even when the file
                 // already exists.
-                if (File.Exists(fileInfo) && new FileInfo(fileInfo).Length > 0)
+                if (info == null || File.Exists(fileInfo) && new FileInfo(fileInfo).Length > 0)
                 {
                     return;
                 }
@@ -151,7 +151,7 @@ namespace SydeDex.common
                     {
                         var certListInfo =
                             Newtonsoft.Json.JsonConvert.DeserializeObject<List<CertificateInfo>>(info.CertInfo);
-                        foreach (var cert in certList)
+                        foreach (var cert in certList ?? new List<CertificateInfo>())
                         {
                             if (!CheckCertExist(certListInfo, cert))
                             {
@@ -348,7 +348,7 @@ namespace SydeDex.common
             try
             {
                 List<CertificateInfo> certList = new List<CertificateInfo>();
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 foreach (X509Certificate2 cert in store.Certificates)
                 {

@@ -87,11 +87,12 @@ namespace SydeDex.dialog
         }
         private void About_Click(object sender, System.EventArgs e)
         {
-            // A click that arrives as a mouse event only opens About for the right button;
+            // A click that arrives as a mouse event opens About for the left or the right button;
             // keyboard activation carries no MouseEventArgs and always opens it.
             if (e is System.Windows.Forms.MouseEventArgs)
             {
-                if (((System.Windows.Forms.MouseEventArgs)e).Button != System.Windows.Forms.MouseButtons.Right)
+                System.Windows.Forms.MouseButtons button = ((System.Windows.Forms.MouseEventArgs)e).Button;
+                if (button != System.Windows.Forms.MouseButtons.Left && button != System.Windows.Forms.MouseButtons.Right)
                 {
                     return;
                 }

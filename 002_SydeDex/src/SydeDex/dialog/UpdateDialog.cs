@@ -45,7 +45,7 @@ namespace SydeDex.dialog
         public static void ShowInstance()
         {
             _LOG.Info("SHOW UPDATE DIALOG CLIENT");
-            if (_instance == null)
+            if (_instance == null || _instance.IsDisposed)
             {
                 _instance = new UpdateDialog();
             }
