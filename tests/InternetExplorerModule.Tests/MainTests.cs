@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -132,6 +133,18 @@ namespace InternetExplorerModule.Tests
             var pades = Convert.FromBase64String((string)JObject.Parse(list[2])["data"]);
             var digest = SHA256.Create().ComputeHash(Convert.FromBase64String(pdf));
             Assert.True(TestCerts.Signer().GetRSAPublicKey().VerifyHash(digest, pades, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [Fact]
+        public void ChooseFileAnswersWithTheChosenFile()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "hello");
+            TestFiles.ChooseInDialog(path);
+            var answer = JObject.Parse(signer.ChooseFile());
+            Assert.Equal(path, (string)answer["Name"]);
+            Assert.Equal("aGVsbG8=", (string)answer["Data"]);
+            File.Delete(path);
         }
 
         [Fact]

@@ -4,6 +4,8 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using Xunit;
@@ -52,6 +54,31 @@ namespace PrivoRio.Tests
         }
 
         public static string B64(byte[] data) => Convert.ToBase64String(data);
+
+        /// <summary>
+        /// Waits for the open-file dialog that a ChooseFile call shows, types the path into its
+        /// file name box and presses Open, as a user would.
+        /// </summary>
+        public static void ChooseInDialog(string path)
+        {
+            new Thread(() =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    Thread.Sleep(100);
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
+                    if (dialog != null)
+                    {
+                        dialog.Invoke((Action)(() =>
+                        {
+                            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                            dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+                        }));
+                        return;
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
 
         /// <summary>
         /// The argument list of a request, as the DocumentSigners take it.

@@ -86,6 +86,18 @@ namespace WebSocketsCmd.Tests
         }
 
         [Fact]
+        public void ChooseFileAnswersWithTheChosenFile()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "hello");
+            TestFiles.ChooseInDialog(path);
+            var answer = JObject.Parse(signer.ChooseFile());
+            Assert.Equal(path, (string)answer["path"]);
+            Assert.Equal("aGVsbG8=", (string)answer["base64"]);
+            File.Delete(path);
+        }
+
+        [Fact]
         public void Bytes2StringKeepsLineBreaks()
         {
             Assert.Equal("a\r\nb\nc", new WebSocketsCmd.Server.JsonConverter().Bytes2String(Encoding.UTF8.GetBytes("a\r\nb\nc")));
