@@ -138,13 +138,11 @@ namespace InternetExplorerModule.Tests
         [Fact]
         public void ChooseFileAnswersWithTheChosenFile()
         {
-            var path = Path.GetTempFileName();
-            File.WriteAllText(path, "hello");
-            TestFiles.ChooseInDialog(path);
+            var path = TestFiles.ChooseInDialog("hello");
             var answer = JObject.Parse(signer.ChooseFile());
             Assert.Equal(path, (string)answer["Name"]);
             Assert.Equal("aGVsbG8=", (string)answer["Data"]);
-            File.Delete(path);
+            Directory.Delete(Path.GetDirectoryName(path), true);
         }
 
         [Fact]

@@ -56,28 +56,52 @@ namespace PrivoRio.Tests
         public static string B64(byte[] data) => Convert.ToBase64String(data);
 
         /// <summary>
-        /// Waits for the open-file dialog that a ChooseFile call shows, types the path into its
-        /// file name box and presses Open, as a user would.
+        /// Writes the text to a file in a new folder of its own (the dialog blocks listing the temp
+        /// folder, whose pipes it tries to read) and gives back its path. Then it waits for the
+        /// open-file dialog that a ChooseFile call shows and, as a user would, types the file's
+        /// folder and presses Open, then the file and Open; a message the dialog shows (such as for
+        /// a remembered folder that is gone) is answered OK, and the two steps are taken again.
+        /// After 30 s it presses Cancel instead, so that the test fails rather than waits for ever.
         /// </summary>
-        public static void ChooseInDialog(string path)
+        public static string ChooseInDialog(string text)
         {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, "chosen.txt");
+            File.WriteAllText(path, text);
             new Thread(() =>
             {
-                for (int i = 0; i < 100; i++)
+                var steps = new[] { Path.GetDirectoryName(path), path };
+                int step = 0;
+                Form seen = null;
+                for (int i = 0; i < 200; i++)
                 {
-                    Thread.Sleep(100);
-                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
-                    if (dialog != null)
+                    Thread.Sleep(300);
+                    var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+                    var message = forms.FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                    var dialog = forms.FirstOrDefault(f => f.GetType().Name == "DialogForm");
+                    if (message != null)
                     {
-                        dialog.Invoke((Action)(() =>
-                        {
-                            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                            dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
-                        }));
+                        message.BeginInvoke((Action)(() => message.Controls.OfType<Button>().First().PerformClick()));
+                        step = 0;
+                    }
+                    else if (dialog != null)
+                    {
+                        seen = dialog;
+                        var text = i < 100 ? steps[step++ % 2] : "";
+                        dialog.BeginInvoke((Action)(() => Press(dialog, text, text.Length > 0 ? "Open" : "Cancel")));
+                    }
+                    else if (seen != null)
+                    {
                         return;
                     }
                 }
             }) { IsBackground = true }.Start();
+            return path;
+        }
+
+        private static void Press(Form dialog, string path, string button)
+        {
+            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
         }
 
         /// <summary>

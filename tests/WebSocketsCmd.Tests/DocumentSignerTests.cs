@@ -88,13 +88,11 @@ namespace WebSocketsCmd.Tests
         [Fact]
         public void ChooseFileAnswersWithTheChosenFile()
         {
-            var path = Path.GetTempFileName();
-            File.WriteAllText(path, "hello");
-            TestFiles.ChooseInDialog(path);
+            var path = TestFiles.ChooseInDialog("hello");
             var answer = JObject.Parse(signer.ChooseFile());
             Assert.Equal(path, (string)answer["path"]);
             Assert.Equal("aGVsbG8=", (string)answer["base64"]);
-            File.Delete(path);
+            Directory.Delete(Path.GetDirectoryName(path), true);
         }
 
         [Fact]
