@@ -94,6 +94,14 @@ for old in $(certmgr -list -c My 2>/dev/null | awk '/Unique Hash/ {print $NF}');
 done
 q certmgr -importKey -c -p "$PASS" My signer.pfx
 q certmgr -add -c My signer.cer
+# For a few of the sets made here (4 of some 150 tried), Mono does not attach the signer's key
+# to its certificate in the store: the whole set is then made anew until it does.
+paired=$(csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My"); s.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly); print(s.Certificates.Cast<System.Security.Cryptography.X509Certificates.X509Certificate2>().Any(c => c.HasPrivateKey));')
+if [ "$paired" != "True" ]; then
+    tries=$(( ${CERTS_TRIES:-0} + 1 ))
+    [ "$tries" -lt 10 ] || { echo "Mono did not attach the signer's key to its certificate" >&2; exit 1; }
+    cd .. && CERTS_TRIES=$tries exec bash certs.sh
+fi
 echo "signer serial: $(openssl x509 -in signer.pem -noout -serial | cut -d= -f2)"
 
 # The USB token: a SoftHSM2 token (a real PKCS#11 module) holding the signer's key and
