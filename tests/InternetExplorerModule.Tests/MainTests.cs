@@ -114,9 +114,9 @@ namespace InternetExplorerModule.Tests
             TestFiles.Signed(signer.SignOffice(TestFiles.Args(TestFiles.B64(TestFiles.Docx()))));
             TestFiles.Signed(signer.SignCMS(TestFiles.Args(xml)));
             TestFiles.Signed(signer.SignHash(TestFiles.Args(hash)));
-            TestFiles.Signed(signer.SignPDFMutilplePages(TestFiles.Args(pdf, box)));
+            TestFiles.Signed(signer.SignPDFMultiplePages(TestFiles.Args(pdf, box)));
 
-            var list = JsonConvert.DeserializeObject<string[]>(signer.SinArrData(TestFiles.Args(JsonConvert.SerializeObject(new[] { xml, xml }), "XML", serial)));
+            var list = JsonConvert.DeserializeObject<string[]>(signer.SignArrData(TestFiles.Args(JsonConvert.SerializeObject(new[] { xml, xml }), "XML", serial)));
             Assert.Equal(2, list.Length);
             TestFiles.Signed(list[1]);
 
@@ -126,7 +126,7 @@ namespace InternetExplorerModule.Tests
                 JsonConvert.SerializeObject(new { type = "PDF", data = pdf, sigOptions = box }),
                 JsonConvert.SerializeObject(new { type = "PAdES", data = pdf })
             });
-            list = JsonConvert.DeserializeObject<string[]>(signer.SinArrDataAdvanced(TestFiles.Args(items, serial)));
+            list = JsonConvert.DeserializeObject<string[]>(signer.SignArrDataAdvanced(TestFiles.Args(items, serial)));
             Assert.Equal(3, list.Length);
             Assert.Equal(serial, (string)JObject.Parse(list[0])["serial"]);
             TestFiles.Signed(list[1]);

@@ -50,7 +50,7 @@ namespace PrivoRio.Tests
         public void CmsSignVerifies(string digest, string oid)
         {
             var data = Encoding.UTF8.GetBytes("data to sign");
-            var cms = new Cms(data) { DigestAlgrothim = digest };
+            var cms = new Cms(data) { DigestAlgorithm = digest };
             Assert.Equal(0, cms.Sign(out var signed, TestCerts.Signer()));
 
             var check = new SignedCms();

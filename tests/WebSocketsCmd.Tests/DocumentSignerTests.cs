@@ -35,9 +35,9 @@ namespace WebSocketsCmd.Tests
             TestFiles.Signed(signer.SignOffice(TestFiles.Args(TestFiles.B64(TestFiles.Docx()))));
             TestFiles.Signed(signer.SignCMS(TestFiles.Args(xml)));
             TestFiles.Signed(signer.SignHash(TestFiles.Args(hash)));
-            TestFiles.Signed(signer.SignPDFMutilplePages(TestFiles.Args(pdf, box)));
+            TestFiles.Signed(signer.SignPDFMultiplePages(TestFiles.Args(pdf, box)));
 
-            var list = JsonConvert.DeserializeObject<string[]>(signer.SinArrData(TestFiles.Args(JsonConvert.SerializeObject(new[] { pdf }), "PDF", serial)));
+            var list = JsonConvert.DeserializeObject<string[]>(signer.SignArrData(TestFiles.Args(JsonConvert.SerializeObject(new[] { pdf }), "PDF", serial)));
             TestFiles.Signed(list.Single());
 
             var items = JsonConvert.SerializeObject(new[]
@@ -45,7 +45,7 @@ namespace WebSocketsCmd.Tests
                 JsonConvert.SerializeObject(new { type = "CMS_SHA1", data = xml, sigOptions = "{\"DigestAlgorithm\":\"SHA1\"}" }),
                 JsonConvert.SerializeObject(new { type = "HASH-CMS", data = hash })
             });
-            list = JsonConvert.DeserializeObject<string[]>(signer.SinArrDataAdvanced(TestFiles.Args(items, serial)));
+            list = JsonConvert.DeserializeObject<string[]>(signer.SignArrDataAdvanced(TestFiles.Args(items, serial)));
             Assert.Equal(2, list.Length);
             Assert.Equal(serial, (string)JObject.Parse(list[1])["serial"]);
             TestFiles.Signed(list[0]);

@@ -116,13 +116,13 @@ namespace InternetExplorerModule
                         result = ejbcaCmd.SignHash(jsonArgs);
                         break;
                     case 8:
-                        result = ejbcaCmd.SinArrData(jsonArgs);
+                        result = ejbcaCmd.SignArrData(jsonArgs);
                         break;
                     case 10:
-                        result = ejbcaCmd.SinArrDataAdvanced(jsonArgs);
+                        result = ejbcaCmd.SignArrDataAdvanced(jsonArgs);
                         break;
                     case 12:
-                        result = ejbcaCmd.SignPDFMutilplePages(jsonArgs);
+                        result = ejbcaCmd.SignPDFMultiplePages(jsonArgs);
                         break;
                     case 5:
                         result = ejbcaCmd.ChooseFile();

@@ -326,7 +326,7 @@ namespace WebSocketsCmd.Server
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string SignPDFMutilplePages(JArray jArray)
+        public string SignPDFMultiplePages(JArray jArray)
         {
             byte[] output = null;
             int result = (int)ReturnCode.GeneralError;
@@ -370,7 +370,7 @@ namespace WebSocketsCmd.Server
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string SinArrData(JArray jArray)
+        public string SignArrData(JArray jArray)
         {
             var rt = new List<string>();
             var ldata = JArrayToArray(jArray);
@@ -473,7 +473,7 @@ namespace WebSocketsCmd.Server
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string SinArrDataAdvanced(JArray jArray)
+        public string SignArrDataAdvanced(JArray jArray)
         {
             try
             {
@@ -577,7 +577,7 @@ namespace WebSocketsCmd.Server
                         X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                         if (dataSigner != null && !String.IsNullOrEmpty(dataSigner.DigestAlgorithm))
                         {
-                            cms.DigestAlgrothim = dataSigner.DigestAlgorithm;
+                            cms.DigestAlgorithm = dataSigner.DigestAlgorithm;
                         }
                         var lresult = cms.Sign(out output, certtemp);
                         var s = GetResult(lresult, output, lidatap.type, certtemp.GetSerialNumberString());
@@ -615,7 +615,7 @@ namespace WebSocketsCmd.Server
 
                         if (dataSigner != null && !String.IsNullOrEmpty(dataSigner.DigestAlgorithm))
                         {
-                            office.DigestAlgrothim = dataSigner.DigestAlgorithm;
+                            office.DigestAlgorithm = dataSigner.DigestAlgorithm;
                         }
 
                         var lresult = office.Sign(out output, certtemp);
@@ -648,7 +648,7 @@ namespace WebSocketsCmd.Server
                         catch (Exception ex)
                         {
                             result_CMS = (int)ReturnCode.Cancel;
-                            Utils.LOG("DocumentSigner.SinArrDataAdvanced.CmsCompute Hash Err ", ex.Message);
+                            Utils.LOG("DocumentSigner.SignArrDataAdvanced.CmsCompute Hash Err ", ex.Message);
                         }
 
                         byte[] output = null;
@@ -678,7 +678,7 @@ namespace WebSocketsCmd.Server
             }
             catch (Exception ex)
             {
-                Utils.LOG("DocumentSigner.SinArrDataAdvanced Err ", ex.Message);
+                Utils.LOG("DocumentSigner.SignArrDataAdvanced Err ", ex.Message);
             }
 
             var rs = new List<string>();

@@ -103,14 +103,14 @@ namespace WebSocketsCmd.Server
                         result = cryptoExecutor.SignHash(arrArgument);
                         break;
                     case 8: //Ky nhieu file cung luc
-                        result = cryptoExecutor.SinArrData(arrArgument);
+                        result = cryptoExecutor.SignArrData(arrArgument);
                         break;
 
                     case 10: //Ky nhieu file cung luc
-                        result = cryptoExecutor.SinArrDataAdvanced(arrArgument);
+                        result = cryptoExecutor.SignArrDataAdvanced(arrArgument);
                         break;
                     case 12: // Ky PDF nhieu trang
-                        result = cryptoExecutor.SignPDFMutilplePages(arrArgument);
+                        result = cryptoExecutor.SignPDFMultiplePages(arrArgument);
                         break;
                     case 5://choose multiple file from Client
                         result = cryptoExecutor.ChooseFile();

@@ -16,7 +16,7 @@ namespace PrivoRio.Signatures
         /// <summary>
         /// "SHA1" or "SHA256" (the default).
         /// </summary>
-        public string DigestAlgrothim { get; set; } = "SHA256";
+        public string DigestAlgorithm { get; set; } = "SHA256";
 
         public Cms(byte[] data)
         {
@@ -43,7 +43,7 @@ namespace PrivoRio.Signatures
                 var cms = new SignedCms(new ContentInfo(data), false);
                 var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, cert)
                 {
-                    DigestAlgorithm = new Oid(Signer.DigestOid(Signer.HashName(DigestAlgrothim))),
+                    DigestAlgorithm = new Oid(Signer.DigestOid(Signer.HashName(DigestAlgorithm))),
                     IncludeOption = X509IncludeOption.EndCertOnly
                 };
                 signer.SignedAttributes.Add(new Pkcs9SigningTime(DateTime.Now));

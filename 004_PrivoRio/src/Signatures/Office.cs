@@ -33,7 +33,7 @@ namespace PrivoRio.Signatures
         /// <summary>
         /// "SHA1" or "SHA256" (the default).
         /// </summary>
-        public string DigestAlgrothim { get; set; } = "SHA256";
+        public string DigestAlgorithm { get; set; } = "SHA256";
 
         public Office(byte[] data)
         {
@@ -81,7 +81,7 @@ namespace PrivoRio.Signatures
         {
             get
             {
-                return Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url;
+                return Signer.HashName(DigestAlgorithm) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url;
             }
         }
 
@@ -89,13 +89,13 @@ namespace PrivoRio.Signatures
         {
             get
             {
-                return Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigRSASHA1Url : SignedXml.XmlDsigRSASHA256Url;
+                return Signer.HashName(DigestAlgorithm) == HashAlgorithmName.SHA1 ? SignedXml.XmlDsigRSASHA1Url : SignedXml.XmlDsigRSASHA256Url;
             }
         }
 
         private string Digest(byte[] bytes)
         {
-            using (var hash = Signer.HashName(DigestAlgrothim) == HashAlgorithmName.SHA1 ? (HashAlgorithm)SHA1.Create() : SHA256.Create())
+            using (var hash = Signer.HashName(DigestAlgorithm) == HashAlgorithmName.SHA1 ? (HashAlgorithm)SHA1.Create() : SHA256.Create())
             {
                 return Convert.ToBase64String(hash.ComputeHash(bytes));
             }
@@ -247,7 +247,7 @@ namespace PrivoRio.Signatures
             c14n.LoadInput(alone);
             var canonical = new MemoryStream();
             ((Stream)c14n.GetOutput(typeof(Stream))).CopyTo(canonical);
-            var value = cert.GetRSAPrivateKey().SignData(canonical.ToArray(), Signer.HashName(DigestAlgrothim), RSASignaturePadding.Pkcs1);
+            var value = cert.GetRSAPrivateKey().SignData(canonical.ToArray(), Signer.HashName(DigestAlgorithm), RSASignaturePadding.Pkcs1);
             signature.AppendChild(doc.CreateElement("SignatureValue", ds)).InnerText = Convert.ToBase64String(value);
             var keyInfo = new KeyInfo();
             keyInfo.AddClause(new KeyInfoX509Data(cert));

@@ -293,7 +293,7 @@ namespace WebSocketsCmd.Server
         #endregion
 
         #region "Ky nhieu chu ky tren du lieu PDF"
-        public string SignPDFMutilplePages(JArray jArray)
+        public string SignPDFMultiplePages(JArray jArray)
         {
             byte[] sig = null;
             int ret = 3;
@@ -316,7 +316,7 @@ namespace WebSocketsCmd.Server
             }
             catch (Exception ex)
             {
-                PrivoRio.Common.Utils.LOG("SignPDFMutilplePages >> ", ex.Message);
+                PrivoRio.Common.Utils.LOG("SignPDFMultiplePages >> ", ex.Message);
             }
             return GetResult(ret, sig);
         }
@@ -343,7 +343,7 @@ namespace WebSocketsCmd.Server
         #endregion
 
         #region "Ky mang cac du lieu"
-        public string SinArrData(JArray jArray)
+        public string SignArrData(JArray jArray)
         {
             List<string> exportResults = new List<string>();
             List<string> paramArr = JArrayToArray(jArray);
@@ -451,7 +451,7 @@ namespace WebSocketsCmd.Server
         #endregion
 
         #region "Ky mang cac du lieu nang cao"
-        public string SinArrDataAdvanced(JArray jArray)
+        public string SignArrDataAdvanced(JArray jArray)
         {
             try
             {
@@ -563,7 +563,7 @@ namespace WebSocketsCmd.Server
                         }
                         if (currSignOption != null && !string.IsNullOrEmpty(currSignOption.DigestAlgorithm))
                         {
-                            cms.DigestAlgrothim = currSignOption.DigestAlgorithm;
+                            cms.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
                         System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
@@ -602,7 +602,7 @@ namespace WebSocketsCmd.Server
                         }
                         if (currSignOption != null && !string.IsNullOrEmpty(currSignOption.DigestAlgorithm))
                         {
-                            officeObj.DigestAlgrothim = currSignOption.DigestAlgorithm;
+                            officeObj.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
                         System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
@@ -623,7 +623,7 @@ namespace WebSocketsCmd.Server
                         }
                         if (currSignOption != null && !string.IsNullOrEmpty(currSignOption.DigestAlgorithm))
                         {
-                            cms.DigestAlgrothim = currSignOption.DigestAlgorithm;
+                            cms.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
                         System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
