@@ -202,7 +202,7 @@ namespace PrivoRio
             }
 
             // The handles are checked after the body, so a press on a handle overrides index 8.
-            // Handles reach DiceOfDice pixels outside the box, so a press there can still start a
+            // Handles reach handleHalfSize pixels outside the box, so a press there can still start a
             // resize.
             for (int i = 0; i < _rc.Length; i++)
             {
@@ -398,32 +398,32 @@ namespace PrivoRio
             this.Parent.Text = $"X = {_currentRectange.X}, Y= {_currentRectange.Y} , Width = {_currentRectange.Width}, Height = {_currentRectange.Height}";
             // This is the half-size of a handle. 3 gives 6x6 squares centred on the box edge, and
             // 2 gives 4x4 squares in comment mode.
-            int DiceOfDice = 3;
+            int handleHalfSize = 3;
 
             if (_showRecComment)
             {
-                DiceOfDice = 2;
+                handleHalfSize = 2;
             }
             // The handle squares are rebuilt on every paint, so mouse hit-testing uses the
             // positions from the last paint. They are indexed clockwise from the top-left: 0
             // top-left, 1 top-middle, 2 top-right, 3 right-middle, 4 bottom-right, 5
             // bottom-middle, 6 bottom-left, 7 left-middle. MyPanel_MouseMove depends on this order
             // to decide which edges move.
-            _rc[0] = new Rectangle(_currentRectange.X - DiceOfDice, _currentRectange.Y - DiceOfDice, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[0] = new Rectangle(_currentRectange.X - handleHalfSize, _currentRectange.Y - handleHalfSize, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[0] = Cursors.SizeNWSE;
-            _rc[1] = new Rectangle(_currentRectange.X + _currentRectange.Width / 2 - DiceOfDice, _rc[0].Y, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[1] = new Rectangle(_currentRectange.X + _currentRectange.Width / 2 - handleHalfSize, _rc[0].Y, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[1] = Cursors.SizeNS;
-            _rc[2] = new Rectangle(_currentRectange.X + _currentRectange.Width - DiceOfDice, _rc[0].Y, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[2] = new Rectangle(_currentRectange.X + _currentRectange.Width - handleHalfSize, _rc[0].Y, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[2] = Cursors.SizeNESW;
-            _rc[3] = new Rectangle(_rc[2].X, _currentRectange.Y + _currentRectange.Height / 2 - DiceOfDice, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[3] = new Rectangle(_rc[2].X, _currentRectange.Y + _currentRectange.Height / 2 - handleHalfSize, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[3] = Cursors.SizeWE;
-            _rc[4] = new Rectangle(_rc[2].X, _currentRectange.Y + _currentRectange.Height - DiceOfDice, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[4] = new Rectangle(_rc[2].X, _currentRectange.Y + _currentRectange.Height - handleHalfSize, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[4] = Cursors.SizeNWSE;
-            _rc[5] = new Rectangle(_rc[1].X, _rc[4].Y, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[5] = new Rectangle(_rc[1].X, _rc[4].Y, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[5] = Cursors.SizeNS;
-            _rc[6] = new Rectangle(_rc[0].X, _rc[4].Y, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[6] = new Rectangle(_rc[0].X, _rc[4].Y, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[6] = Cursors.SizeNESW;
-            _rc[7] = new Rectangle(_rc[0].X, _rc[3].Y, DiceOfDice * 2, DiceOfDice * 2);
+            _rc[7] = new Rectangle(_rc[0].X, _rc[3].Y, handleHalfSize * 2, handleHalfSize * 2);
             _cursor[7] = Cursors.SizeWE;
             if (!_showRecComment)
             {
@@ -450,7 +450,7 @@ namespace PrivoRio
                             }
                         case 2:
                             {
-                                PreviewImageOnly(e, (_currentRectange));
+                                PreviewImageOnly(e, _currentRectange);
                                 break;
                             }
                     }
