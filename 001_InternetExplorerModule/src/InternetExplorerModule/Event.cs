@@ -28,7 +28,7 @@ namespace InternetExplorerModule
     {
         // This interface is the interface which will be exposed to client scripting.
         #region IModuleEvents_Event Members
-        void TriggerEvent(string time);
+        void TriggerEvent(string text);
         #endregion
     }
 
@@ -80,9 +80,9 @@ namespace InternetExplorerModule
         /// registered. This handler is always connected if a object is specified,
         /// so events are always fired.
         /// </summary>
-        /// <param name="time"></param>
+        /// <param name="text"></param>
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
-        private void TriggerScriptCallback(String time)
+        private void TriggerScriptCallback(String text)
         {
             // we better have a valid object
             if (m_scriptCallbackObject == null)
@@ -110,7 +110,7 @@ namespace InternetExplorerModule
                 System.Reflection.BindingFlags.InvokeMethod,
                 null,
                 pObj,
-                new object[] { time });
+                new object[] { text });
             }
             catch (Exception)
             {
@@ -146,7 +146,7 @@ namespace InternetExplorerModule
         //=============================================================================
         // internal data
         private static object m_EventLock = new object();           // lock for synchronziation
-        private PluginDelegate m_tickDelegate;                // internal delegate to fire events
+        private PluginDelegate m_pluginDelegate;                // internal delegate to fire events
 
         #region Construction and operator handers
         /// <summary>
@@ -170,12 +170,12 @@ namespace InternetExplorerModule
             // if we have another event then copy from it, otherwise create a new one
             if (other != null)
             {
-                m_tickDelegate = other.m_tickDelegate;
+                m_pluginDelegate = other.m_pluginDelegate;
                 m_lastData = other.m_lastData;
             }
             else
             {
-                m_tickDelegate = null;
+                m_pluginDelegate = null;
                 m_lastData = null;
             }
         }
@@ -268,10 +268,10 @@ namespace InternetExplorerModule
             // Handle the multi-cast delegates
             lock (m_EventLock)
             {
-                if (m_tickDelegate == null)
-                    m_tickDelegate = handler;
+                if (m_pluginDelegate == null)
+                    m_pluginDelegate = handler;
                 else
-                    m_tickDelegate += handler;
+                    m_pluginDelegate += handler;
             }
 
             // fire the event if necessary
@@ -312,8 +312,8 @@ namespace InternetExplorerModule
 
             lock (m_EventLock)
             {
-                if (m_tickDelegate != null)
-                    m_tickDelegate -= handler;
+                if (m_pluginDelegate != null)
+                    m_pluginDelegate -= handler;
             }
         }
 
@@ -321,23 +321,23 @@ namespace InternetExplorerModule
         /// The TriggerEvent fires the event to all connected delegates and caches
         /// the value for handlers that connect later.
         /// </summary>
-        /// <param name="time"></param>
+        /// <param name="text"></param>
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
-        public void TriggerEvent(String time)
+        public void TriggerEvent(String text)
         {
             PluginDelegate pDelegate;
 
             lock (m_EventLock)
             {
-                pDelegate = m_tickDelegate;
+                pDelegate = m_pluginDelegate;
 
                 // make sure we get the last values fired in case the user pairs to an object later
-                this.m_lastData = time;
+                this.m_lastData = text;
             }
 
             // fire the event if it's valid
             if (pDelegate != null)
-                pDelegate(time);
+                pDelegate(text);
         }
         #endregion
     }

@@ -19,7 +19,7 @@ namespace InternetExplorerModule
         // client side (in JavaScript).
 
         //=============================================================================
-        private IEModuleDelegate m_extendedClockEvents = new IEModuleDelegate();
+        private IEModuleDelegate m_pluginEvents = new IEModuleDelegate();
 
         readonly String FUNC_ID = "func_id";
         readonly String FUNC_CALLBACK = "callback";
@@ -40,13 +40,13 @@ namespace InternetExplorerModule
 
         public IEModuleDelegate PluginEvents
         {
-            get { return m_extendedClockEvents; }
-            set { m_extendedClockEvents = value; }
+            get { return m_pluginEvents; }
+            set { m_pluginEvents = value; }
         }
 
         public void Send(String result)
         {
-            m_extendedClockEvents.TriggerEvent(result);
+            m_pluginEvents.TriggerEvent(result);
         }
 
         public void Handle(String text)
@@ -81,7 +81,7 @@ namespace InternetExplorerModule
                     Send(result + "#" + callback);
                     return;
                 }
-                DocumentSigner ejbcaCmd = new DocumentSigner();
+                DocumentSigner documentSigner = new DocumentSigner();
                 if (DocumentSigner.IsLicenseChecked == false || domains == null || !DocumentSigner.DomainLicensChecked.Contains(domains) && !domains.Equals("#"))
                 {
                     if (!DocumentSigner.DomainLicensChecked.Contains("*") && id != 7 && id != 6 && id != 11 && id != 13)
@@ -98,44 +98,44 @@ namespace InternetExplorerModule
                 switch (id)
                 {
                     case 0:
-                        result = ejbcaCmd.GetCertInfo(jsonArgs);
+                        result = documentSigner.GetCertInfo(jsonArgs);
                         break;
                     case 1:
-                        result = ejbcaCmd.SignXML(jsonArgs);
+                        result = documentSigner.SignXML(jsonArgs);
                         break;
                     case 2:
-                        result = ejbcaCmd.SignPDF(jsonArgs);
+                        result = documentSigner.SignPDF(jsonArgs);
                         break;
                     case 3:
-                        result = ejbcaCmd.SignOffice(jsonArgs);
+                        result = documentSigner.SignOffice(jsonArgs);
                         break;
                     case 4:
-                        result = ejbcaCmd.SignCMS(jsonArgs);
+                        result = documentSigner.SignCMS(jsonArgs);
                         break;
                     case 9:
-                        result = ejbcaCmd.SignHash(jsonArgs);
+                        result = documentSigner.SignHash(jsonArgs);
                         break;
                     case 8:
-                        result = ejbcaCmd.SignArrData(jsonArgs);
+                        result = documentSigner.SignArrData(jsonArgs);
                         break;
                     case 10:
-                        result = ejbcaCmd.SignArrDataAdvanced(jsonArgs);
+                        result = documentSigner.SignArrDataAdvanced(jsonArgs);
                         break;
                     case 12:
-                        result = ejbcaCmd.SignPDFMultiplePages(jsonArgs);
+                        result = documentSigner.SignPDFMultiplePages(jsonArgs);
                         break;
                     case 5:
-                        result = ejbcaCmd.ChooseFile();
+                        result = documentSigner.ChooseFile();
                         break;
                     case 6:
-                        result = ejbcaCmd.SetLicenseKey(jsonArgs);
+                        result = documentSigner.SetLicenseKey(jsonArgs);
                         break;
                     case 7:
                         Utils.LOG(GetType().ToString(), "Document_Null");
                         result = "false";
                         break;
                     case 13:
-                        result = ejbcaCmd.SignMessage(jsonArgs);
+                        result = documentSigner.SignMessage(jsonArgs);
                         if (result == null)
                         {
                             result = "false";
@@ -148,61 +148,61 @@ namespace InternetExplorerModule
                         result = VERSION;
                         break;
                     case 14:
-                        result = ejbcaCmd.ValidateCertificate(jsonArgs).ToString();
+                        result = documentSigner.ValidateCertificate(jsonArgs).ToString();
                         break;
                     case 15:
-                        result = ejbcaCmd.ValidateCertificateBase64(jsonArgs).ToString();
+                        result = documentSigner.ValidateCertificateBase64(jsonArgs).ToString();
                         break;
                     case 16:
-                        result = ejbcaCmd.CheckValidTime(jsonArgs).ToString();
+                        result = documentSigner.CheckValidTime(jsonArgs).ToString();
                         break;
                     case 17:
-                        result = ejbcaCmd.CheckValidTimeBase64(jsonArgs).ToString();
+                        result = documentSigner.CheckValidTimeBase64(jsonArgs).ToString();
                         break;
                     case 18:
-                        result = ejbcaCmd.CheckOCSP(jsonArgs).ToString();
+                        result = documentSigner.CheckOCSP(jsonArgs).ToString();
                         break;
                     case 19:
-                        result = ejbcaCmd.CheckOCSPBase64(jsonArgs).ToString();
+                        result = documentSigner.CheckOCSPBase64(jsonArgs).ToString();
                         break;
                     case 21:
-                        result = ejbcaCmd.CheckCRL(jsonArgs).ToString();
+                        result = documentSigner.CheckCRL(jsonArgs).ToString();
                         break;
                     case 22:
-                        result = ejbcaCmd.CheckCRLBase64(jsonArgs).ToString();
+                        result = documentSigner.CheckCRLBase64(jsonArgs).ToString();
                         break;
                     case 20:
-                        result = ejbcaCmd.ShowCertificateViewer(jsonArgs).ToString();
+                        result = documentSigner.ShowCertificateViewer(jsonArgs).ToString();
                         break;
                     case 23:
-                        result = ejbcaCmd.SetLanguage(jsonArgs);
+                        result = documentSigner.SetLanguage(jsonArgs);
                         break;
                     case 34:
-                        result = ejbcaCmd.CheckToken().ToString();
+                        result = documentSigner.CheckToken().ToString();
                         break;
                     case 35:
-                        result = ejbcaCmd.SetGetCertFromUsbToken(jsonArgs);
+                        result = documentSigner.SetGetCertFromUsbToken(jsonArgs);
                         break;
                     case 36:
-                        result = ejbcaCmd.SetGetCertByPkcs11(jsonArgs);
+                        result = documentSigner.SetGetCertByPkcs11(jsonArgs);
                         break;
                     case 37:
-                        result = ejbcaCmd.SetShowCertListDialog(jsonArgs);
+                        result = documentSigner.SetShowCertListDialog(jsonArgs);
                         break;
                     case 39:
                         result = Utils.GetComputerInfo();
                         break;
                     case 40:
-                        result = ejbcaCmd.ClearPinCache(jsonArgs);
+                        result = documentSigner.ClearPinCache(jsonArgs);
                         break;
                     case 45:
-                        result = ejbcaCmd.GetAllCertificates();
+                        result = documentSigner.GetAllCertificates();
                         break;
                     case 46:
-                        result = ejbcaCmd.SetIssuerCert(jsonArgs).ToString();
+                        result = documentSigner.SetIssuerCert(jsonArgs).ToString();
                         break;
                     case 47:
-                        result = ejbcaCmd.GetAllCertificatesBase64();
+                        result = documentSigner.GetAllCertificatesBase64();
                         break;
                 }
 
