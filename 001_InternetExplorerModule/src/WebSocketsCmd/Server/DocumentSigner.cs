@@ -151,8 +151,7 @@ namespace WebSocketsCmd.Server
             List<string> list = new List<string>();
             foreach (var json in jArr.Children())
             {
-                string str = ((string)json);
-                list.Add(str);
+                list.Add((string)json);
             }
             return list;
         }
@@ -175,7 +174,7 @@ namespace WebSocketsCmd.Server
             
             PrivoRio.Signatures.Xml xml = new PrivoRio.Signatures.Xml(Convert.FromBase64String(param[0]));
             byte[] sig = null;
-            int ret = 3;
+            int ret = (int)ReturnCode.GeneralError;
             try
             {
                 XmlSigner xmlOptions = null;
@@ -255,7 +254,7 @@ namespace WebSocketsCmd.Server
         public string SignPDF(JArray jArray)
         {
             byte[] sig = null;
-            int ret = 3;
+            int ret = (int)ReturnCode.GeneralError;
             PdfSigner signOption = null;
             try
             {
@@ -296,7 +295,7 @@ namespace WebSocketsCmd.Server
         public string SignPDFMultiplePages(JArray jArray)
         {
             byte[] sig = null;
-            int ret = 3;
+            int ret = (int)ReturnCode.GeneralError;
             try
             {
                 List<string> list = JArrayToArray(jArray);
@@ -382,7 +381,7 @@ namespace WebSocketsCmd.Server
                 foreach (var element in jsArr)
                 {
                     byte[] rawSigned = null;
-                    int ret = 3;
+                    int ret = (int)ReturnCode.GeneralError;
                     try
                     {
                         PrivoRio.Signatures.Pdf pdf = new PrivoRio.Signatures.Pdf(Convert.FromBase64String(element));
@@ -499,7 +498,7 @@ namespace WebSocketsCmd.Server
                         resultNull = GetResult(11, null, signerParameters.type);
                     }
                     else { 
-                        resultNull = GetResult(2, null, signerParameters.type);
+                        resultNull = GetResult((int)ReturnCode.CertificateNotFound, null, signerParameters.type);
                     }
                     
                     exportResults.Add(resultNull);
@@ -532,15 +531,15 @@ namespace WebSocketsCmd.Server
                         }
                         byte[] rawSigned = null;
                         string serialcheckvalidcert = null;
-                        int ret1 = 3;
+                        int ret1 = (int)ReturnCode.GeneralError;
                         try
                         {
                             PrivoRio.Signatures.Pdf pdf = new PrivoRio.Signatures.Pdf(Convert.FromBase64String(objData.data));
 
-                            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                            serialcheckvalidcert = selectedCertificate1.GetSerialNumberString();
-                            ret1 = pdf.Sign(out rawSigned, selectedCertificate1, currSignOption);
-                            selectedCertificate1 = null;
+                            System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                            serialcheckvalidcert = signingCertificate.GetSerialNumberString();
+                            ret1 = pdf.Sign(out rawSigned, signingCertificate, currSignOption);
+                            signingCertificate = null;
                         }
                         catch (Exception ex)
                         {
@@ -566,10 +565,10 @@ namespace WebSocketsCmd.Server
                             cms.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
-                        System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                        int ret1 = cms.Sign(out rawSigned, selectedCertificate1);
-                        string result = GetResult(ret1, rawSigned, objData.type, selectedCertificate1.GetSerialNumberString());
-                        selectedCertificate1 = null;
+                        System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                        int ret1 = cms.Sign(out rawSigned, signingCertificate);
+                        string result = GetResult(ret1, rawSigned, objData.type, signingCertificate.GetSerialNumberString());
+                        signingCertificate = null;
                         exportResults.Add(result);
                         ret = ret1;
                     }
@@ -584,10 +583,10 @@ namespace WebSocketsCmd.Server
                         }
                         byte[] rawSigned;
 
-                        System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                        int ret1 = xml.Sign(out rawSigned, selectedCertificate1, xmlSignOptions);
-                        string result = GetResult(ret1, rawSigned, objData.type, selectedCertificate1.GetSerialNumberString());
-                        selectedCertificate1 = null;
+                        System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                        int ret1 = xml.Sign(out rawSigned, signingCertificate, xmlSignOptions);
+                        string result = GetResult(ret1, rawSigned, objData.type, signingCertificate.GetSerialNumberString());
+                        signingCertificate = null;
                         exportResults.Add(result);
                         ret = ret1;
                     }
@@ -605,10 +604,10 @@ namespace WebSocketsCmd.Server
                             officeObj.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
-                        System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                        int ret1 = officeObj.Sign(out rawSigned, selectedCertificate1);
-                        string result = GetResult(ret1, rawSigned, objData.type, selectedCertificate1.GetSerialNumberString());
-                        selectedCertificate1 = null;
+                        System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                        int ret1 = officeObj.Sign(out rawSigned, signingCertificate);
+                        string result = GetResult(ret1, rawSigned, objData.type, signingCertificate.GetSerialNumberString());
+                        signingCertificate = null;
                         exportResults.Add(result);
                         ret = ret1;
                     }
@@ -626,27 +625,26 @@ namespace WebSocketsCmd.Server
                             cms.DigestAlgorithm = currSignOption.DigestAlgorithm;
                         }
 
-                        System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                        int ret1 = cms.SignHash(out rawSigned, selectedCertificate1);
-                        string result = GetResult(ret1, rawSigned, objData.type, selectedCertificate1.GetSerialNumberString());
-                        selectedCertificate1 = null;
+                        System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                        int ret1 = cms.SignHash(out rawSigned, signingCertificate);
+                        string result = GetResult(ret1, rawSigned, objData.type, signingCertificate.GetSerialNumberString());
+                        signingCertificate = null;
                         exportResults.Add(result);
                         ret = ret1;
                     }
                     else if (objData.type.Equals(Constants.PAdES))
                     {
                         //1. sha256
-                        int ret0 = 3;
+                        int ret1 = (int)ReturnCode.GeneralError;
                         byte[] rsSHA256 = null;
                         try
                         {
-                            SHA256Managed sHA256Managed = new SHA256Managed();
-                            UnicodeEncoding ByteConverter = new UnicodeEncoding();
-                            rsSHA256 = sHA256Managed.ComputeHash(Convert.FromBase64String(objData.data));
+                            SHA256Managed sha256 = new SHA256Managed();
+                            rsSHA256 = sha256.ComputeHash(Convert.FromBase64String(objData.data));
                         }
                         catch (Exception ex)
                         {
-                            ret0 = 1;
+                            ret1 = 1;
                             PrivoRio.Common.Utils.LOG("ComputeHash SHA256 >> ", ex.Message);
                         }
                         byte[] rawSigned = null;
@@ -656,14 +654,14 @@ namespace WebSocketsCmd.Server
                             //2. ky
                             PrivoRio.Signatures.Cms cms = new PrivoRio.Signatures.Cms(rsSHA256);
 
-                            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate1 = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
-                            ret0 = cms.SignHash(out rawSigned, selectedCertificate1);
-                            serial = selectedCertificate1.GetSerialNumberString();
-                            selectedCertificate1 = null;
+                            System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = certHandle.GetCertificate(selectedCertificate.GetSerialNumberString());
+                            ret1 = cms.SignHash(out rawSigned, signingCertificate);
+                            serial = signingCertificate.GetSerialNumberString();
+                            signingCertificate = null;
                         }
-                        string rs1 = GetResult(ret0, rawSigned, objData.type, serial);
-                        exportResults.Add(rs1);
-                        ret = ret0;
+                        string result = GetResult(ret1, rawSigned, objData.type, serial);
+                        exportResults.Add(result);
+                        ret = ret1;
                     }
 
                 }
@@ -681,7 +679,7 @@ namespace WebSocketsCmd.Server
                 PrivoRio.Common.Utils.LOG("Sign Array Advanced >> ", ex.Message);
             }
             List<string> list = new List<string>();
-            string error = GetResult(3, null, "");
+            string error = GetResult((int)ReturnCode.GeneralError, null, "");
             list.Add(error);
             return JsonConvert.SerializeObject(list);
         }
@@ -724,14 +722,14 @@ namespace WebSocketsCmd.Server
                    delegate (object param)
                    {
                        Form owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized };
-                       DialogResult resul = openFileDialog1.ShowDialog(owner);
+                       DialogResult dialogResult = openFileDialog1.ShowDialog(owner);
                        owner.Dispose();
-                       if (DialogResult.OK == resul)
+                       if (DialogResult.OK == dialogResult)
                        {
-                           string _byte64Encoding = Convert.ToBase64String(PrivoRio.Common.FileUtils.ReadFileToByte(openFileDialog1.FileName));
+                           string fileBase64 = Convert.ToBase64String(PrivoRio.Common.FileUtils.ReadFileToByte(openFileDialog1.FileName));
 
 
-                           result = "{\"Name\":\"" + openFileDialog1.FileName.Replace("\\", "\\\\") + "\", \"Data\":\"" + _byte64Encoding + "\"}";
+                           result = "{\"Name\":\"" + openFileDialog1.FileName.Replace("\\", "\\\\") + "\", \"Data\":\"" + fileBase64 + "\"}";
                        }
                    }
                );
