@@ -11,48 +11,47 @@ namespace WebSocketsCmd
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
-            string str2;
-            string str3;
-            string str4;
+            string offsetSign;
+            string utcOffsetText;
             string message = args == null ? format : string.Format(format, args);
             TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
             if (utcOffset < TimeSpan.Zero)
             {
-                str2 = "-";
+                offsetSign = "-";
             }
             else
             {
-                str2 = "+";
+                offsetSign = "+";
             }
             if (utcOffset.TotalHours == 0.0)
             {
-                str3 = string.Empty;
+                utcOffsetText = string.Empty;
             }
             else
             {
-                str3 = string.Format("UTC{0}{1}", str2, utcOffset.Duration());
+                utcOffsetText = string.Format("UTC{0}{1}", offsetSign, utcOffset.Duration());
             }
-            string str5 = string.Format("{0} {1}", DateTime.Now, str3);
-            string str6 = string.Format("{0} [Thread-{1}] {2}", str5, Thread.CurrentThread.ManagedThreadId, message);
+            string timestamp = string.Format("{0} {1}", DateTime.Now, utcOffsetText);
+            string line = string.Format("{0} [Thread-{1}] {2}", timestamp, Thread.CurrentThread.ManagedThreadId, message);
             switch (eventType)
             {
                 case TraceEventType.Critical:
                 case TraceEventType.Error:
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine(str6);
+                        Console.WriteLine(line);
                         Console.ResetColor();
                         return;
                     }
                 case TraceEventType.Warning:
                     {
                         Console.ForegroundColor = ConsoleColor.Yellow;
-                        Console.WriteLine(str6);
+                        Console.WriteLine(line);
                         Console.ResetColor();
                         return;
                     }
             }
-            Console.WriteLine(str6);
+            Console.WriteLine(line);
         }
 
         // NoInlining, PERIOD.

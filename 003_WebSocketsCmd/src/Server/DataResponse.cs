@@ -2,11 +2,11 @@ namespace WebSocketsCmd.Server
 {
     public class DataResponse
     {
-        private int code_Const;
-        private string data_Const;
-        private string type_Const;
-        private string error_Const;
-        private string serial_Const;
+        private int _code;
+        private string _data;
+        private string _type;
+        private string _error;
+        private string _serial;
 
         public DataResponse()
         {
@@ -21,36 +21,36 @@ namespace WebSocketsCmd.Server
             this.serial = serial;
         }
 
-        public int code { get { return code_Const; } set { code_Const = value; } }
-        public string data { get { return data_Const; } set { data_Const = value; } }
+        public int code { get { return _code; } set { _code = value; } }
+        public string data { get { return _data; } set { _data = value; } }
 
-        public string type { get { return type_Const; } set { type_Const = value; } }
+        public string type { get { return _type; } set { _type = value; } }
 
-        public string error { get { return error_Const; } set { error_Const = value; } }
-        public string serial { get { return serial_Const; } set { serial_Const = value; } }
+        public string error { get { return _error; } set { _error = value; } }
+        public string serial { get { return _serial; } set { _serial = value; } }
     
 
 
     }
     public class ObjData
     {
-        private string data_Const;
-        private string type_Const;
-        private string sigOptions_Const;
-        public string data { get { return data_Const; } set { data_Const = value; } }
-        public string type { get { return type_Const; } set { type_Const = value; } }
-        public string sigOptions { get { return sigOptions_Const; } set { sigOptions_Const = value; } }
+        private string _data;
+        private string _type;
+        private string _sigOptions;
+        public string data { get { return _data; } set { _data = value; } }
+        public string type { get { return _type; } set { _type = value; } }
+        public string sigOptions { get { return _sigOptions; } set { _sigOptions = value; } }
     }
     public class PluginFileInfo
     {
-        private string path_Const;
-        private string base64_Const;
-        private int error_Const;
-        public string path { get { return path_Const; } set { path_Const = value; } }
+        private string _path;
+        private string _base64;
+        private int _error;
+        public string path { get { return _path; } set { _path = value; } }
 
-        public string base64 { get { return base64_Const; } set { base64_Const = value; } }
+        public string base64 { get { return _base64; } set { _base64 = value; } }
 
-        public int error { get { return error_Const; } set { error_Const = value; } }
+        public int error { get { return _error; } set { _error = value; } }
     }
 
 

@@ -406,8 +406,8 @@ namespace WebSocketsCmd.Server
                     var result = (int)ReturnCode.GeneralError;
                     try
                     {
-                        var pdfPath = new Pdf(Convert.FromBase64String(lstr));
-                        result = pdfPath.Sign(out output, cert, pdfSigner);
+                        var pdf = new Pdf(Convert.FromBase64String(lstr));
+                        result = pdf.Sign(out output, cert, pdfSigner);
                     }
                     catch (Exception ex)
                     {
@@ -509,17 +509,17 @@ namespace WebSocketsCmd.Server
 
                 if (cert == null)
                 {
-                    string s1;
+                    string resultNull;
                     if (errorCode == 0)
                     {
-                        s1 = GetResult(11, null, signerParameters.type);
+                        resultNull = GetResult(11, null, signerParameters.type);
                     }
                     else
                     {
-                        s1 = GetResult((int)ReturnCode.CertificateNotFound, null, signerParameters.type);
+                        resultNull = GetResult((int)ReturnCode.CertificateNotFound, null, signerParameters.type);
                     }
 
-                    rt.Add(s1);
+                    rt.Add(resultNull);
                     return new JsonConverter().ConvertObjectToJsonString(rt);
                 }
                 if (ldata.Count > 2 && ldata[2].Equals("true"))
@@ -532,13 +532,13 @@ namespace WebSocketsCmd.Server
                 foreach (var lstrdata in arrStr)
                 {
                     if (result == 11) break;
-                    var lidatap = new JsonConverter().ConvertStringToObject<ObjData>(lstrdata);
-                    if (lidatap.type.Equals("PDF"))
+                    var objData = new JsonConverter().ConvertStringToObject<ObjData>(lstrdata);
+                    if (objData.type.Equals("PDF"))
                     {
                         PdfSigner pdfSigner = null;
-                        if (lidatap.sigOptions != null)
+                        if (objData.sigOptions != null)
                         {
-                            pdfSigner = new JsonConverter().ConvertStringToObject<PdfSigner>(lidatap.sigOptions);
+                            pdfSigner = new JsonConverter().ConvertStringToObject<PdfSigner>(objData.sigOptions);
                         }
 
                         byte[] output = null;
@@ -547,10 +547,10 @@ namespace WebSocketsCmd.Server
 
                         try
                         {
-                            var pdfPath = new Pdf(Convert.FromBase64String(lidatap.data));
+                            var pdf = new Pdf(Convert.FromBase64String(objData.data));
                             X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                             serial = certtemp.GetSerialNumberString();
-                            lresult = pdfPath.Sign(out output, certtemp, pdfSigner);
+                            lresult = pdf.Sign(out output, certtemp, pdfSigner);
                             certtemp = null;
                         }
                         catch (Exception ex)
@@ -558,21 +558,21 @@ namespace WebSocketsCmd.Server
                             Utils.LOG("Pdf Sign Err ", ex.Message);
                         }
 
-                        var s = GetResult(lresult, output, lidatap.type, serial);
+                        var s = GetResult(lresult, output, objData.type, serial);
                         rt.Add(s);
                         s = null;
                         result = lresult;
                     }
-                    else if (lidatap.type.Equals("CMS_SHA1") || lidatap.type.Equals("CMS_SHA256"))
+                    else if (objData.type.Equals("CMS_SHA1") || objData.type.Equals("CMS_SHA256"))
                     {
-                        var cms = new Cms(Convert.FromBase64String(lidatap.data));
+                        var cms = new Cms(Convert.FromBase64String(objData.data));
                         byte[] output;
 
                         //Handle setting DigestAlgorithm for cms
                         DataSigner dataSigner = new DataSigner();
-                        if (lidatap.sigOptions != null)
+                        if (objData.sigOptions != null)
                         {
-                            dataSigner = new JsonConverter().ConvertStringToObject<DataSigner>(lidatap.sigOptions);
+                            dataSigner = new JsonConverter().ConvertStringToObject<DataSigner>(objData.sigOptions);
                         }
                         X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                         if (dataSigner != null && !String.IsNullOrEmpty(dataSigner.DigestAlgorithm))
@@ -580,36 +580,36 @@ namespace WebSocketsCmd.Server
                             cms.DigestAlgorithm = dataSigner.DigestAlgorithm;
                         }
                         var lresult = cms.Sign(out output, certtemp);
-                        var s = GetResult(lresult, output, lidatap.type, certtemp.GetSerialNumberString());
+                        var s = GetResult(lresult, output, objData.type, certtemp.GetSerialNumberString());
                         certtemp = null;
                         rt.Add(s);
                         result = lresult;
                     }
-                    else if (lidatap.type.Equals("CMS_XML"))
+                    else if (objData.type.Equals("CMS_XML"))
                     {
-                        var xml = new Xml(Convert.FromBase64String(lidatap.data));
+                        var xml = new Xml(Convert.FromBase64String(objData.data));
                         XmlSigner xmlSigner = null;
-                        if (lidatap.sigOptions != null)
+                        if (objData.sigOptions != null)
                         {
-                            xmlSigner = new JsonConverter().ConvertStringToObject<XmlSigner>(lidatap.sigOptions);
+                            xmlSigner = new JsonConverter().ConvertStringToObject<XmlSigner>(objData.sigOptions);
                         }
 
                         byte[] output;
                         X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                         var lresult = xml.Sign(out output, certtemp, xmlSigner);
-                        var s = GetResult(lresult, output, lidatap.type, certtemp.GetSerialNumberString());
+                        var s = GetResult(lresult, output, objData.type, certtemp.GetSerialNumberString());
                         certtemp = null;
                         rt.Add(s);
                         result = lresult;
                     }
-                    else if (lidatap.type.Equals("CMS_OFFICE_ODF") || lidatap.type.Equals("CMS_OFFICE_OOXML") || lidatap.type.Equals("CMS_OFFICE_OOXML_WITH_PACKAGE_PARTS"))
+                    else if (objData.type.Equals("CMS_OFFICE_ODF") || objData.type.Equals("CMS_OFFICE_OOXML") || objData.type.Equals("CMS_OFFICE_OOXML_WITH_PACKAGE_PARTS"))
                     {
-                        var office = new Office(Convert.FromBase64String(lidatap.data));
+                        var office = new Office(Convert.FromBase64String(objData.data));
                         byte[] output;
                         DataSigner dataSigner = new DataSigner();
-                        if (lidatap.sigOptions != null)
+                        if (objData.sigOptions != null)
                         {
-                            dataSigner = new JsonConverter().ConvertStringToObject<DataSigner>(lidatap.sigOptions);
+                            dataSigner = new JsonConverter().ConvertStringToObject<DataSigner>(objData.sigOptions);
                         }
                         X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
 
@@ -619,23 +619,23 @@ namespace WebSocketsCmd.Server
                         }
 
                         var lresult = office.Sign(out output, certtemp);
-                        var s = GetResult(lresult, output, lidatap.type, certtemp.GetSerialNumberString());
+                        var s = GetResult(lresult, output, objData.type, certtemp.GetSerialNumberString());
                         certtemp = null;
                         rt.Add(s);
                         result = lresult;
                     }
-                    else if (lidatap.type.Equals("HASH-CMS"))
+                    else if (objData.type.Equals("HASH-CMS"))
                     {
-                        var cms = new Cms(Convert.FromBase64String(lidatap.data));
+                        var cms = new Cms(Convert.FromBase64String(objData.data));
                         byte[] output;
                         X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                         var lresult = cms.SignHash(out output, certtemp);
-                        var s = GetResult(lresult, output, lidatap.type, certtemp.GetSerialNumberString());
+                        var s = GetResult(lresult, output, objData.type, certtemp.GetSerialNumberString());
                         certtemp = null;
                         rt.Add(s);
                         result = lresult;
                     }
-                    else if (lidatap.type.Equals("verifyifcms"))
+                    else if (objData.type.Equals("verifyifcms"))
                     {
                         var result_CMS = 3;
                         byte[] _dataHash = null;
@@ -643,7 +643,7 @@ namespace WebSocketsCmd.Server
                         {
                             //Compue hash for uploaded data
                             SHA1 sha1 = new SHA1Managed();
-                            _dataHash = sha1.ComputeHash(Convert.FromBase64String(lidatap.data));
+                            _dataHash = sha1.ComputeHash(Convert.FromBase64String(objData.data));
                         }
                         catch (Exception ex)
                         {
@@ -662,7 +662,7 @@ namespace WebSocketsCmd.Server
                             certtemp = null;
                         }
 
-                        var s = GetResult(result_CMS, output, lidatap.type, serial);
+                        var s = GetResult(result_CMS, output, objData.type, serial);
                         rt.Add(s);
                         result = result_CMS;
                     }
@@ -682,8 +682,8 @@ namespace WebSocketsCmd.Server
             }
 
             var rs = new List<string>();
-            var srt = GetResult((int)ReturnCode.GeneralError, null, "");
-            rs.Add(srt);
+            var error = GetResult((int)ReturnCode.GeneralError, null, "");
+            rs.Add(error);
             return JsonConvert.SerializeObject(rs);
         }
 
@@ -741,14 +741,14 @@ namespace WebSocketsCmd.Server
                 openFileDialog1.FilterIndex = 1;
                 openFileDialog1.Multiselect = true;
                 var Listthread = new List<Thread>();
-                var thread = new Thread((ParameterizedThreadStart)(param =>
+                var thread = new Thread(param =>
                 {
                     var owner = new Form()
                     {
                         TopMost = true,
                         WindowState = FormWindowState.Minimized
                     };
-                    DialogResult dialogResult = openFileDialog1.ShowDialog((IWin32Window)owner);
+                    DialogResult dialogResult = openFileDialog1.ShowDialog(owner);
                     owner.Dispose();
                     if (DialogResult.OK == dialogResult)
                     {
@@ -772,7 +772,7 @@ namespace WebSocketsCmd.Server
                         GC.Collect();
                         result = new JsonConverter().ConvertObjectToJsonString(pfileInfo);
                     }
-                }));
+                });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 Listthread.Add(thread);
@@ -1084,8 +1084,8 @@ namespace WebSocketsCmd.Server
         {
             try
             {
-                var tokenokProcess = new Pkcs11CryptoToken(null);
-                return tokenokProcess.CheckToken();
+                var token = new Pkcs11CryptoToken(null);
+                return token.CheckToken();
             }
             catch (Exception ex)
             {
@@ -1155,7 +1155,7 @@ namespace WebSocketsCmd.Server
                     }
                     else if (time > 0)
                     {
-                        var thread = new Thread((ParameterizedThreadStart)(param =>
+                        var thread = new Thread(param =>
                         {
                             CurrentThread.IsBackground = true;
                             Sleep(time * 1000);
@@ -1168,7 +1168,7 @@ namespace WebSocketsCmd.Server
                                 certificate.ClearPINCache(cert);
                                 cert = null;
                             }
-                        }));
+                        });
                         thread.SetApartmentState(ApartmentState.STA);
                         thread.Start();
                     }

@@ -163,8 +163,8 @@ namespace WebSocketsCmd.Server
                         result = cryptoExecutor.SetLanguage(arrArgument);
                         break;
                     case 29://set ignore list file name
-                        var args29 = DocumentSigner.JArrayToArray(arrArgument);
-                        DocumentSigner.IgnoreListFiles = JsonConvert.DeserializeObject<List<string>>(args29.Count > 0 ? args29[0] : null);
+                        var ignoreListArgs = DocumentSigner.JArrayToArray(arrArgument);
+                        DocumentSigner.IgnoreListFiles = JsonConvert.DeserializeObject<List<string>>(ignoreListArgs.Count > 0 ? ignoreListArgs[0] : null);
                         result = DocumentSigner.STRING_KEY_DA_DUOC_KICHHOAT;
                         break;
                     case 34://check token
