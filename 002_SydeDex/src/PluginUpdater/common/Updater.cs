@@ -14,7 +14,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using SydeDex;
 using SydeDex.common;
-using SydeDex.Common;
 using SydeDex.dialog;
 using Properties = SydeDex.Properties;
 
@@ -79,18 +78,18 @@ namespace PluginUpdater.common
             string KEY_NAME = UpdaterConstant.APP_KEY;
 
             RegistryKey rk = Registry.LocalMachine;
-            RegistryKey sk1 = rk.OpenSubKey(KEY_BASE + KEY_NAME);
-            if (sk1 == null)
+            RegistryKey subKey = rk.OpenSubKey(KEY_BASE + KEY_NAME);
+            if (subKey == null)
             {
-                sk1 = rk.OpenSubKey(UpdaterConstant.REG_SUBKEY_x64 + KEY_NAME);
+                subKey = rk.OpenSubKey(UpdaterConstant.REG_SUBKEY_x64 + KEY_NAME);
             }
-            if (sk1 == null)
+            if (subKey == null)
             {
                 return "";
             }
-            using (sk1)
+            using (subKey)
             {
-                return (string)sk1.GetValue("DisplayVersion");
+                return (string)subKey.GetValue("DisplayVersion");
             }
         }
 

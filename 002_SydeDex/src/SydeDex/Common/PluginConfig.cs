@@ -425,7 +425,7 @@ namespace SydeDex.common
         {
             // Adds the handler process-wide on every call, so repeated calls stack duplicate
             // handlers.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += Common.SslHelper.ValidateRemoteCertificate;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += SslHelper.ValidateRemoteCertificate;
 
             //load default license
             byte[] licenseData = null;

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 
-namespace SydeDex.Common
+namespace SydeDex.common
 {
     class SslHelper
     {
