@@ -60,13 +60,7 @@ namespace WebSocketsCmd.Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CreateJsonResult(int code, string baseData, string type, string errDesc)
         {
-            var dataresult = string.Format("\"code\":{0},\"data\":\"{1}\",\"type\":\"{2}\",\"desc\":\"{3}\"", new object[]
-            {
-                code,
-                baseData,
-                type,
-                errDesc
-            });
+            var dataresult = string.Format("\"code\":{0},\"data\":\"{1}\",\"type\":\"{2}\",\"desc\":\"{3}\"", code, baseData, type, errDesc);
             return "{" + dataresult + "}";
         }
 
@@ -185,8 +179,7 @@ namespace WebSocketsCmd.Server
             var rs = new List<string>();
             foreach (JToken jo in jArr.Children())
             {
-                var s = (string)jo;
-                rs.Add(s);
+                rs.Add((string)jo);
             }
 
             return rs;
@@ -216,7 +209,7 @@ namespace WebSocketsCmd.Server
             var ldata = JArrayToArray(jArray);
             var xml = new Xml(Convert.FromBase64String(ldata[0]));
             byte[] output = null;
-            int result = 3;
+            int result = (int)ReturnCode.GeneralError;
             try
             {
                 XmlSigner xmlSigner = null;
@@ -237,7 +230,7 @@ namespace WebSocketsCmd.Server
                 }
 
                 result = xml.Sign(out output, cert, xmlSigner);
-                if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+                if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
                 {
                     ListCertificateForClear.Add(cert.GetSerialNumberString());
                 }
@@ -257,9 +250,9 @@ namespace WebSocketsCmd.Server
             var ldata = JArrayToArray(jArray);
             var cms = new Cms(Convert.FromBase64String(ldata[0]));
             byte[] output;
-            var cert = (new CertificateHandle()).LoadCertificateFromWindowsStore();
+            var cert = new CertificateHandle().LoadCertificateFromWindowsStore();
             var result = cms.Sign(out output, cert);
-            if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+            if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
             {
                 ListCertificateForClear.Add(cert.GetSerialNumberString());
             }
@@ -273,9 +266,9 @@ namespace WebSocketsCmd.Server
             var ldata = JArrayToArray(jArray);
             var cms = new Cms(Convert.FromBase64String(ldata[0]));
             byte[] output;
-            var cert = (new CertificateHandle()).LoadCertificateFromWindowsStore();
+            var cert = new CertificateHandle().LoadCertificateFromWindowsStore();
             var result = cms.SignHash(out output, cert);
-            if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+            if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
             {
                 ListCertificateForClear.Add(cert.GetSerialNumberString());
             }
@@ -311,7 +304,7 @@ namespace WebSocketsCmd.Server
 
                 result = pdf.Sign(out output, cert, pdfSigner);
 
-                if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+                if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
                 {
                     ListCertificateForClear.Add(cert.GetSerialNumberString());
                 }
@@ -336,10 +329,10 @@ namespace WebSocketsCmd.Server
                 var pdf = new Pdf(Convert.FromBase64String(ldata[0]));
                 var pdfSigner = JsonConvert.DeserializeObject<PdfSigner>(ldata[1]);
 
-                var cert = (new CertificateHandle()).LoadCertificateFromWindowsStore();
+                var cert = new CertificateHandle().LoadCertificateFromWindowsStore();
                 result = pdf.SignMultiplePages(out output, cert, pdfSigner);
 
-                if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+                if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
                 {
                     ListCertificateForClear.Add(cert.GetSerialNumberString());
                 }
@@ -358,10 +351,10 @@ namespace WebSocketsCmd.Server
             var ldata = JArrayToArray(jArray);
             var office = new Office(Convert.FromBase64String(ldata[0]));
             byte[] output;
-            var cert = (new CertificateHandle()).LoadCertificateFromWindowsStore();
+            var cert = new CertificateHandle().LoadCertificateFromWindowsStore();
             var result = office.Sign(out output, cert);
 
-            if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+            if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
             {
                 ListCertificateForClear.Add(cert.GetSerialNumberString());
             }
@@ -637,13 +630,13 @@ namespace WebSocketsCmd.Server
                     }
                     else if (objData.type.Equals("verifyifcms"))
                     {
-                        var result_CMS = 3;
-                        byte[] _dataHash = null;
+                        var result_CMS = (int)ReturnCode.GeneralError;
+                        byte[] dataHash = null;
                         try
                         {
-                            //Compue hash for uploaded data
+                            //Compute hash for uploaded data
                             SHA1 sha1 = new SHA1Managed();
-                            _dataHash = sha1.ComputeHash(Convert.FromBase64String(objData.data));
+                            dataHash = sha1.ComputeHash(Convert.FromBase64String(objData.data));
                         }
                         catch (Exception ex)
                         {
@@ -653,9 +646,9 @@ namespace WebSocketsCmd.Server
 
                         byte[] output = null;
                         string serial = null;
-                        if (_dataHash != null)
+                        if (dataHash != null)
                         {
-                            var cms = new Cms(_dataHash);
+                            var cms = new Cms(dataHash);
                             X509Certificate2 certtemp = cerHandle.GetCertificate(cert.GetSerialNumberString());
                             result_CMS = cms.SignHash(out output, certtemp);
                             serial = certtemp.GetSerialNumberString();
@@ -669,7 +662,7 @@ namespace WebSocketsCmd.Server
                 }
 
 
-                if (result == ((int)ReturnCode.Success) && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
+                if (result == (int)ReturnCode.Success && !ListCertificateForClear.Contains(cert.GetSerialNumberString()))
                 {
                     ListCertificateForClear.Add(cert.GetSerialNumberString());
                 }
@@ -999,7 +992,7 @@ namespace WebSocketsCmd.Server
             }
             catch (Exception ex)
             {
-                Utils.LOG("DocumentSigner.CheckCRLBase64 Err ", ex.Message);
+                Utils.LOG("DocumentSigner.ShowCertificateViewer Err ", ex.Message);
             }
             return 0;
         }
@@ -1144,12 +1137,12 @@ namespace WebSocketsCmd.Server
                     var time = int.Parse(ldata[0]);
                     if (time == 0)
                     {
-                        var certificate = new CertificateHandle();
+                        var certHandle = new CertificateHandle();
                         Utils.LOG("DocumentSigner.ClearPinCache", "Clear PIN ALL Certificate Used");
                         foreach (String serial in ListCertificateForClear.ToArray())
                         {
-                            X509Certificate2 cert = certificate.GetCertificateBySerial(serial);
-                            certificate.ClearPINCache(cert);
+                            X509Certificate2 cert = certHandle.GetCertificateBySerial(serial);
+                            certHandle.ClearPINCache(cert);
                             cert = null;
                         }
                     }
@@ -1159,13 +1152,13 @@ namespace WebSocketsCmd.Server
                         {
                             CurrentThread.IsBackground = true;
                             Sleep(time * 1000);
-                            var certificate = new CertificateHandle();
+                            var certHandle = new CertificateHandle();
 
                             Utils.LOG("DocumentSigner.ClearPinCache", "Clear PIN ALL Certificate Used");
                             foreach (String serial in ListCertificateForClear.ToArray())
                             {
-                                X509Certificate2 cert = certificate.GetCertificateBySerial(serial);
-                                certificate.ClearPINCache(cert);
+                                X509Certificate2 cert = certHandle.GetCertificateBySerial(serial);
+                                certHandle.ClearPINCache(cert);
                                 cert = null;
                             }
                         });
