@@ -78,7 +78,7 @@ namespace WebSocketsCmd.Server
         }
         public static string CreateJsonResult(int code, string baseData, string type, string errDesc)
         {
-            string json = string.Format("\"code\": {0},\"data\": \"{1}\",\"type\": \"{2}\",\"errorDesc\": \"{3}\"", new object[] { code, baseData, type, errDesc });
+            string json = string.Format("\"code\": {0},\"data\": \"{1}\",\"type\": \"{2}\",\"errorDesc\": \"{3}\"", code, baseData, type, errDesc);
             return " {" + json + " }";
         }
 
@@ -184,15 +184,15 @@ namespace WebSocketsCmd.Server
                 }
 
                 // get cert by serial or from WindowStore
-                CertificateHandle cert = new CertificateHandle();
+                CertificateHandle certHandle = new CertificateHandle();
                 System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = null;
                 if (xmlOptions != null)
                 {
-                    selectedCertificate = cert.GetCertificate(xmlOptions.CertificateSerial);
+                    selectedCertificate = certHandle.GetCertificate(xmlOptions.CertificateSerial);
                 }
                 else
                 {
-                    selectedCertificate = cert.LoadCertificateFromWindowsStore();
+                    selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
                 }
                 ret = xml.Sign(out sig, selectedCertificate, xmlOptions);
 
@@ -217,8 +217,8 @@ namespace WebSocketsCmd.Server
             byte[] sig;
 
             // get cert from WindowStore
-            CertificateHandle cert = new CertificateHandle();
-            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = cert.LoadCertificateFromWindowsStore();
+            CertificateHandle certHandle = new CertificateHandle();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
             int ret = cms.Sign(out sig, selectedCertificate);
 
             // add the serial number of certificate to the list
@@ -237,8 +237,8 @@ namespace WebSocketsCmd.Server
             byte[] sig;
 
             // get cert from WindowStore
-            CertificateHandle cert = new CertificateHandle();
-            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = cert.LoadCertificateFromWindowsStore();
+            CertificateHandle certHandle = new CertificateHandle();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
             int ret = cms.SignHash(out sig, selectedCertificate);
 
             // add the serial number of certificate to the list
@@ -265,15 +265,15 @@ namespace WebSocketsCmd.Server
                     signOption = JsonConvert.DeserializeObject<PdfSigner>(list[1]);
                 }
                 // get cert by serial or from WindowStore
-                CertificateHandle cert = new CertificateHandle();
+                CertificateHandle certHandle = new CertificateHandle();
                 System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = null;
                 if (signOption != null)
                 {
-                    selectedCertificate = cert.GetCertificate(signOption.CertificateSerial);
+                    selectedCertificate = certHandle.GetCertificate(signOption.CertificateSerial);
                 }
                 else
                 {
-                    selectedCertificate = cert.LoadCertificateFromWindowsStore();
+                    selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
                 }
                 ret = pdf.Sign(out sig, selectedCertificate, signOption);
 
@@ -303,8 +303,8 @@ namespace WebSocketsCmd.Server
                 PdfSigner signOption = JsonConvert.DeserializeObject<PdfSigner>(list[1]);
 
                 // get cert from WindowStore
-                CertificateHandle cert = new CertificateHandle();
-                System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = cert.LoadCertificateFromWindowsStore();
+                CertificateHandle certHandle = new CertificateHandle();
+                System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
                 ret = pdf.SignMultiplePages(out sig, selectedCertificate, signOption);
 
                 // add the serial number of certificate to the list
@@ -328,8 +328,8 @@ namespace WebSocketsCmd.Server
             byte[] sig;
 
             // get cert from WindowStore
-            CertificateHandle cert = new CertificateHandle();
-            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = cert.LoadCertificateFromWindowsStore();
+            CertificateHandle certHandle = new CertificateHandle();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = certHandle.LoadCertificateFromWindowsStore();
             int ret = office.Sign(out sig, selectedCertificate);
 
             // add the serial number of certificate to the list
@@ -352,13 +352,13 @@ namespace WebSocketsCmd.Server
             signerParameters.serial = paramArr[2];
 
             // get cert by serial
-            CertificateHandle cert = new CertificateHandle();
-            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = cert.GetCertificate(signerParameters.serial);
+            CertificateHandle certHandle = new CertificateHandle();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 selectedCertificate = certHandle.GetCertificate(signerParameters.serial);
             if (paramArr.Count > 3)
             {
                 if (paramArr[3].Equals("true"))
                 {
-                    cert.ClearPINCache(selectedCertificate); // xoa cache
+                    certHandle.ClearPINCache(selectedCertificate); // xoa cache
                 }
             }
 
@@ -644,7 +644,7 @@ namespace WebSocketsCmd.Server
                         }
                         catch (Exception ex)
                         {
-                            ret1 = 1;
+                            ret1 = (int)ReturnCode.Cancel;
                             PrivoRio.Common.Utils.LOG("ComputeHash SHA256 >> ", ex.Message);
                         }
                         byte[] rawSigned = null;
@@ -1080,15 +1080,15 @@ namespace WebSocketsCmd.Server
                     int time = int.Parse(submitParams[0]);
                     if (time == 0)
                     {
-                        CertificateHandle cert = new PrivoRio.Signatures.CertificateHandle();
+                        CertificateHandle certHandle = new PrivoRio.Signatures.CertificateHandle();
 
                         Utils.LOG("ClearPinCache", "ClearPinCache now");
 
                         // clear the PIN cache of every certificate in the list
                         foreach (string serial in ListCertificateForClear.ToArray())
                         {
-                            System.Security.Cryptography.X509Certificates.X509Certificate2 c = cert.GetCertificateBySerial(serial);
-                            cert.ClearPINCache(c);
+                            System.Security.Cryptography.X509Certificates.X509Certificate2 c = certHandle.GetCertificateBySerial(serial);
+                            certHandle.ClearPINCache(c);
                             c = null;
                         }
                     }
@@ -1100,15 +1100,15 @@ namespace WebSocketsCmd.Server
                                 System.Threading.Thread.CurrentThread.IsBackground = true; // the current thread is running in background
                                 System.Threading.Thread.Sleep(time * 1000); //wait "time" seconds
 
-                                CertificateHandle cert = new PrivoRio.Signatures.CertificateHandle();
+                                CertificateHandle certHandle = new PrivoRio.Signatures.CertificateHandle();
 
                                 Utils.LOG("ClearPinCache", "ClearPinCache now");
 
                                 // clear the PIN cache of every certificate in the list
                                 foreach (string serial in ListCertificateForClear.ToArray())
                                 {
-                                    System.Security.Cryptography.X509Certificates.X509Certificate2 c = cert.GetCertificateBySerial(serial);
-                                    cert.ClearPINCache(c);
+                                    System.Security.Cryptography.X509Certificates.X509Certificate2 c = certHandle.GetCertificateBySerial(serial);
+                                    certHandle.ClearPINCache(c);
                                     c = null;
                                 }
                             }
@@ -1135,17 +1135,17 @@ namespace WebSocketsCmd.Server
 
         public string GetAllCertificates()
         {
-            CertificateHandle cert = new PrivoRio.Signatures.CertificateHandle();
+            CertificateHandle certHandle = new PrivoRio.Signatures.CertificateHandle();
 
-            var certs = cert.GetAllCertificates();
-            List<string> ouput = new List<string>();
+            var certs = certHandle.GetAllCertificates();
+            List<string> output = new List<string>();
             foreach (var c in certs)
             {
                 //Get Certificate Info
-                string info = cert.GetCertInfoBySerial(c.SerialNumber);
-                ouput.Add(info);
+                string info = certHandle.GetCertInfoBySerial(c.SerialNumber);
+                output.Add(info);
             }
-            return JsonConvert.SerializeObject(ouput);
+            return JsonConvert.SerializeObject(output);
         }
         #endregion
         #region "Set and get certificate choose to sign signature"
@@ -1167,17 +1167,17 @@ namespace WebSocketsCmd.Server
 
         public string GetAllCertificatesBase64()
         {
-            CertificateHandle cert = new PrivoRio.Signatures.CertificateHandle();
+            CertificateHandle certHandle = new PrivoRio.Signatures.CertificateHandle();
 
-            var certs = cert.GetAllCertificates();
-            List<string> ouput = new List<string>();
+            var certs = certHandle.GetAllCertificates();
+            List<string> output = new List<string>();
             foreach (var c in certs)
             {
                 //Get Certificate Info
-                string info = cert.GetCertInfoBySerial(c.SerialNumber);
-                ouput.Add(info);
+                string info = certHandle.GetCertInfoBySerial(c.SerialNumber);
+                output.Add(info);
             }
-            return Base64Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ouput)));
+            return Base64Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(output)));
         }
         #endregion
         #endregion
