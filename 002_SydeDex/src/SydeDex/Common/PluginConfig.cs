@@ -66,16 +66,16 @@ namespace SydeDex.common
             try
             {
                 var info = GetInfo();
-                var fileInfo = Path.Combine(CONFIG_FOLDER, Strings.LicenseClientFile);
+                var configClientFile = Path.Combine(CONFIG_FOLDER, Strings.LicenseClientFile);
                 // The info is collected before this check, so the work is done even when the file
                 // already exists.
-                if (info == null || File.Exists(fileInfo) && new FileInfo(fileInfo).Length > 0)
+                if (info == null || File.Exists(configClientFile) && new FileInfo(configClientFile).Length > 0)
                 {
                     return;
                 }
 
                 var text = Newtonsoft.Json.JsonConvert.SerializeObject(info);
-                FileUtils.WriteFileFromByte(Encoding.UTF8.GetBytes(text), fileInfo);
+                FileUtils.WriteFileFromByte(Encoding.UTF8.GetBytes(text), configClientFile);
             }
             catch
             {
