@@ -27,7 +27,7 @@ namespace PrivoRio
         public int SigType { get; set; } = 1;
         public int SigSizeText { get; set; } = 9;
         public bool _showRecSignature { get; set; } = true;
-        #region DICE
+        #region Handles
         private Rectangle[] _rc = new Rectangle[8];
         private Cursor[] _cursor = new Cursor[8];
         private int _indexMouseDown = -1;
